@@ -151,6 +151,8 @@ internal static class Feedback
     {
         if (_loggedHaptics) return;
         _loggedHaptics = true;
-
+        Mod.Trace($"Haptic presets: tap {haptor.hap_tap_duration:0.000} s at {haptor.hap_tap_frequency:0} Hz, "
+            + $"amplitude {haptor.hap_tap_amplitude:0.00} (subtle {haptor.hap_subtle_amplitude:0.00}); knock "
+            + $"{haptor.hap_knock_duration:0.000} s at {haptor.hap_knock_frequency:0} Hz, amplitude {haptor.hap_knock_amplitude:0.00}");
     }
 }

@@ -294,7 +294,7 @@ internal static class Flights
         // Flight time grows with distance divided by body scale and is then stretched by
         // heaviness. For example, a base of 0.5 s plus 200 ms per metre over 3 m at scale 1 gives
         // 1.1 s, before the time scale and extraTime are applied.
-        var time = (Settings.FlightTime.Value + Settings.ExtraTimePerMetre.Value / 1000 * distance / BodyScale.Value) * timeScale + extraTime;
+        var time = (Settings.FlightTime.Value + Settings.ExtraTimePerMetre.Value / 1000f * distance / BodyScale.Value) * timeScale + extraTime;
         var guided = Tracking > 0 || SlowdownAmount > 0;
 
         // An unguided flight aims where the hand will be, extrapolated from the player's velocity at
@@ -656,7 +656,8 @@ internal static class Flights
 
     private static void LogArrivalNote(Flight flight)
     {
-        // The note is only cleared here; nothing is written.
+        // Written once the flight is over, then cleared.
+        if (flight.ArrivalNote != null) Mod.Trace(flight.ArrivalNote);
         flight.ArrivalNote = null;
     }
 
@@ -753,7 +754,7 @@ internal static class Flights
         // The hold point follows Settings.FloatFollow of the hand's movement relative to the player.
         var origin = PlayerOrigin();
         // Only the hand's movement since the float began is followed, scaled by FloatFollow.
-        var heldTarget = flight.FloatBase + (arrival - origin - flight.FloatAnchor) * (Settings.FloatFollow.Value / 100);
+        var heldTarget = flight.FloatBase + (arrival - origin - flight.FloatAnchor) * (Settings.FloatFollow.Value / 100f);
 
         var lastOffset = flight.FloatOffset;
         flight.FloatOffset += (heldTarget - flight.FloatOffset) * (1 - Mathf.Exp(-dt / FloatFollowSmoothing));
@@ -855,6 +856,7 @@ internal static class Flights
 
     private static void LogFloat(Flight flight, string ending)
     {
+        Mod.Trace($"{flight.Target.Name} {ending}");
     }
 
     /// <summary>How far the player has moved since the flight launched, for the arrival note; empty

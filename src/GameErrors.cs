@@ -26,8 +26,8 @@ internal static class GameErrors
         {
             // The managed method has to be turned into an Il2Cpp delegate before the game's own
             // event will accept it.
-            Application.logMessageReceived += DelegateSupport.ConvertDelegate<Application.LogCallback>(
-                (System.Action<string, string, LogType>)OnLog);
+            Application.add_logMessageReceived(DelegateSupport.ConvertDelegate<Application.LogCallback>(
+                (System.Action<string, string, LogType>)OnLog));
         }
         catch (System.Exception ex)
         {

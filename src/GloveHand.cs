@@ -206,7 +206,7 @@ internal sealed class GloveHand
                 string gapNote = runnerUp != null && runnerUp != _target
                     ? $", next best {runnerUp.Name} by {_targeting.RunnerUpGap:0.0} deg"
                     : "";
-                Mod.DevLog($"{Side} glove locked onto {_target.Name} ({_target.Shape}, r {_target.Radius:0.00}, {_target.Weight})" +
+                Mod.Trace($"{Side} glove locked onto {_target.Name} ({_target.Shape}, r {_target.Radius:0.00}, {_target.Weight})" +
                     batchNote + weaponNote + gapNote);
             }
         }
@@ -232,7 +232,7 @@ internal sealed class GloveHand
     private void UpdateVisuals(Vector3 palm, Vector3 aim, Vector3 eye, float squeeze)
     {
         BeamMode beam = Settings.Beam.Value;
-        bool drawLine = _target != null && (beam == BeamMode.Sight || beam == BeamMode.Locked && _locked);
+        bool drawLine = _target != null && (beam == BeamMode.Always || beam == BeamMode.Locked && _locked);
         if (drawLine) _lineTarget = _target;
         // The line keeps pointing at the last target while it retracts, until that target is gone.
         Vector3? lineEnd = _lineTarget == null || !_lineTarget.IsAlive || !_lineTarget.IsActive
@@ -347,7 +347,7 @@ internal sealed class GloveHand
         if (dist > Settings.MaxRange.Value * BodyScale.Value * MaxPullShare)
         {
             // Too far out to pull in: drop the lock and wait for the button to be let go.
-            Mod.DevLog($"{Side} glove, {target.Name}: held too far out at the flick ({(dist * 100f):0} cm), released");
+            Mod.Trace($"{Side} glove, {target.Name}: held too far out at the flick ({(dist * 100f):0} cm), released");
             _target = null;
             _batch.Clear();
             _locked = false;
@@ -369,7 +369,7 @@ internal sealed class GloveHand
         string batchNote = batch > 0 ? $" with {batch} more ammo pickups" : "";
         float elevation = -Mathf.Asin(Mathf.Clamp(toTarget.y, -1f, 1f)) * Mathf.Rad2Deg;
         string spinNote = elevation >= HandAxisFrom ? $" ({flickAngle:0} deg off, target {elevation:0} deg below the hand)" : "";
-        Mod.DevLog($"{Side} glove, {target.Name}: launched, flick {flickSpeed:0} deg/s{spinNote}{batchNote}");
+        Mod.Trace($"{Side} glove, {target.Name}: launched, flick {flickSpeed:0} deg/s{spinNote}{batchNote}");
         _target = null;
         _batch.Clear();
         _locked = false;
@@ -415,7 +415,7 @@ internal sealed class GloveHand
         // Only a release of the button is logged; losing the lock while still held says nothing.
         if (inputHeld) return;
         float elevation = Mathf.Asin(Mathf.Clamp(toTarget.y, -1f, 1f)) * Mathf.Rad2Deg;
-        Mod.DevLog($"{Side} glove released without launching " +
+        Mod.Trace($"{Side} glove released without launching " +
                    (elevation < 0f ? "- the hand sat above the target" : "- the hand sat below the target"));
     }
 
@@ -475,6 +475,6 @@ internal sealed class GloveHand
     {
         if (_loggedRig) return;
         _loggedRig = true;
-        Mod.DevLog("Object model: " + ObjectModel.Describe(rig, hand));
+        Mod.Trace("Object model: " + ObjectModel.Describe(rig, hand));
     }
 }

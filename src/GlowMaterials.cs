@@ -265,12 +265,14 @@ namespace GravityGloves
             int count = shader.GetPropertyCount();
             for (int i = 0; i < count; i++)
             { description.Add($"{shader.GetPropertyName(i)} ({shader.GetPropertyType(i)})"); }
+            Mod.Trace($"Hologram glow copies {material.name} on {shader.name}: {string.Join(", ", description)}");
         }
 
         private static void LogOnce(ref bool logged, string message)
         {
             if (logged) { return; }
             logged = true;
+            Mod.Trace(message);
         }
     }
 }

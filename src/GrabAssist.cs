@@ -431,6 +431,25 @@ internal static partial class GrabAssist
         }
     }
 
+    // Runs the checks that are due, once each: where the palm is on the object now against where
+    // it touched at the catch, written to the testing build's log.
+    private static void RunChecks()
+    {
+        for (var i = Checks.Count - 1; i >= 0; i--)
+        {
+            var check = Checks[i];
+            if (Time.time < check.Time) continue;
+            Checks.RemoveAt(i);
+
+            // Skipped when the hand no longer holds the object: the palm would be somewhere else.
+            if (!check.Target.IsAlive || check.Hand == null || check.Host == null
+                || HeldObjects.KeyOf(check.Hand) != check.Target.Key) continue;
+            var palmInHost = Frame.Of(check.Host.transform).Inverse().TransformPoint(GloveHand.PalmPosition(check.Hand));
+            Mod.Trace($"{check.Target.Name}, caught by {check.Grip}: the palm came to " +
+                $"{Vector3.Distance(palmInHost, check.PalmInHost) * 100:0} cm from where it touched");
+        }
+    }
+
     // Queues a check, made CheckDelay later, of where the palm came to on the object.
     private static void QueueCheck(Grab grab, string gripName)
     {

@@ -2,8 +2,6 @@ using Il2CppSLZ.Marrow;
 
 namespace GravityGloves;
 
-internal enum GripKind { Handle, Surface, Fixed }
-
 // Which kind a grip is: a cylinder grip is a handle; box, sphere and barrel grips are surfaces;
 // a target grip is a fixed point; anything else counts as a surface.
 internal static class GripKinds

@@ -116,9 +116,9 @@ internal sealed class HoldPose
         try
         {
             var inTarget = Frame.Of(Grip.GetNeutralTargetInWorld(hand)).Inverse().Then(Frame.Of(hand.transform));
-            // The results are discarded, so the check has no effect beyond reading the grip.
-            _ = Quaternion.Angle(inTarget.Rotation, _handInTarget.Rotation);
-            _ = (inTarget.Position - _handInTarget.Position).magnitude;
+            var angle = Quaternion.Angle(inTarget.Rotation, _handInTarget.Rotation);
+            var distance = (inTarget.Position - _handInTarget.Position).magnitude;
+            Mod.Trace($"{name}: the hand sits {angle:0} deg and {distance * 100:0} cm from the grip's hold");
         }
         catch (Exception) { }
     }

@@ -3,6 +3,10 @@ using UnityEngine;
 using BoneLib;
 using HandOpenRaw = Il2CppSLZ.Marrow.Hand;
 
+// How MelonLoader finds the mod, and the game it is for.
+[assembly: MelonInfo(typeof(GravityGloves.Mod), "Gravity Gloves", "1.0.0", "Unknown")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace GravityGloves
 {
     /// <summary>
@@ -31,6 +35,7 @@ namespace GravityGloves
         public override void OnInitializeMelon()
         {
             Log = LoggerInstance;
+            GameErrors.Hook();
             Settings.Init();
             SettingsMenu.Create();
             // Index 0 is built with false and index 1 with true; the order matches the hand index
@@ -105,6 +110,7 @@ namespace GravityGloves
 
         private static void ResetAll()
         {
+            GameErrors.Summarize();
             foreach (GloveHand glove in _gloves) glove.Reset();
             Flights.Clear();
             GrabAssist.Clear();

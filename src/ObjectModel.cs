@@ -1,4 +1,5 @@
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using Il2CppSLZ.Marrow;
 using UnityEngine;
 
 namespace GravityGloves;
@@ -111,6 +112,30 @@ internal sealed class ObjectModel
         // Zero when no part survived the filters, either because nothing was visible or every part
         // exceeded the limit.
         return any ? Longest(result.size) : 0f;
+    }
+
+    /// <summary>
+    /// Which pieces of the rig and hand the mod reads are there and which are missing, in one line.
+    /// </summary>
+    public static string Describe(OpenControllerRig rig, Hand hand)
+    {
+        var physics = BoneLib.Player.PhysicsRig;
+        var controller = hand.Controller;
+        var pieces = new (string name, bool there)[]
+        {
+            ("headset", rig.headset != null),
+            ("vrRoot", rig.vrRoot != null),
+            ("palm", hand.palmPositionTransform != null),
+            ("hand body", hand.rb != null),
+            ("controller", controller != null),
+            ("haptics", controller != null && controller.haptor != null),
+            ("left elbow", physics != null && physics.m_elbowLf != null),
+            ("right elbow", physics != null && physics.m_elbowRt != null),
+            ("avatar", BoneLib.Player.Avatar != null),
+        };
+        var missing = pieces.Where(p => !p.there).Select(p => p.name).ToList();
+        return "has " + string.Join(", ", pieces.Where(p => p.there).Select(p => p.name))
+            + (missing.Count > 0 ? "; missing " + string.Join(", ", missing) : "; nothing missing");
     }
 
     /// <summary>

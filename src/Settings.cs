@@ -36,8 +36,8 @@ namespace GravityGloves
 
         public static void Save()
         {
-            // autoload false writes the file without reloading it straight back.
-            _category!.SaveToFile(autoload: false);
+            // false writes the file without printing a line each time a setting changes.
+            _category!.SaveToFile(false);
         }
 
         /// <summary>

@@ -185,6 +185,26 @@ internal sealed class Target
         return any;
     }
 
+    /// <summary>How the entity's colliders are proportioned: long, flat or compact; for the log.</summary>
+    public string Shape
+    {
+        get
+        {
+            if (!TryGetBounds(out var bounds)) return "no colliders";
+            var size = bounds.size;
+            float[] sides = { size.x, size.y, size.z };
+            System.Array.Sort(sides);
+            if (sides[2] > 2f * sides[1]) return "long";
+            return sides[0] < 0.5f * sides[1] ? "flat" : "compact";
+        }
+    }
+
+    /// <summary>Half the diagonal of the colliders' bounds, in metres; 0 with no colliders.</summary>
+    public float Radius => TryGetBounds(out var bounds) ? bounds.extents.magnitude : 0f;
+
+    /// <summary>The mass and how heavy it counts in flight, for the log.</summary>
+    public string Weight => $"{Mass:0.0} kg, heaviness {Heaviness.Of(Mass):0.00}";
+
     List<Collider> Surfaces
     {
         get

@@ -734,12 +734,13 @@ namespace GravityGloves
             // Repeats within half a minute are dropped.
             float now = Time.unscaledTime;
             // The same refusal within 30 s is not noted again.
-            if (message == _lastRefusal && now - _lastRefusalTime < 30f)
+            if (message == _lastRefusal && now - _lastRefusalTime < RefusalRepeat)
             {
                 return;
             }
             _lastRefusal = message;
             _lastRefusalTime = now;
+            Mod.Log.Msg(message);
         }
 
         // Whether something is close to this pocket.
@@ -794,6 +795,76 @@ namespace GravityGloves
             }
 
             return true;
+        }
+
+        // Notes what the hand holds, by which grip and body and in which hold, and whether it is
+        // at the pocket on the other wrist, so it goes in when the hand lets go of it there.
+        private static void NoteHeld(HandState state, Hand hand, Hand wristHand, Pocket pocket, float reach)
+        {
+            Target target = HeldTarget(hand);
+            Grip grip = hand.AttachedReceiver != null ? hand.AttachedReceiver.TryCast<Grip>() : null;
+            Rigidbody host = grip != null ? grip.GetComponentInParent<Rigidbody>() : null;
+            state.AtPocket = false;
+            if (target == null || host == null || !target.Contains(host))
+            {
+                // Nothing to store it by without a grip on one of its bodies. A grab is often only
+                // part-way through, so this is only noted once it lasts.
+                state.Holding = null;
+                float now = Time.unscaledTime;
+                if (state.NoGripSince < 0f) state.NoGripSince = now;
+                else if (!state.LoggedNoGrip && now - state.NoGripSince >= NoGripLogDelay)
+                {
+                    state.LoggedNoGrip = true;
+                    Mod.Trace((target != null ? target.Name : "Something") + " is held without a grip on it, so it can't go in a wrist pocket");
+                }
+                return;
+            }
+            state.NoGripSince = -1f;
+            state.LoggedNoGrip = false;
+            state.Holding = target;
+            state.Grip = grip;
+            state.Host = host;
+            state.HostInHand = Frame.Of(hand.transform).Inverse().Then(Frame.Of(host.transform));
+            state.Hold = GripHold.Capture(grip, hand);
+
+            // What stops it going in is found once for each object and body, when it first comes
+            // near, since measuring its size takes a while.
+            if (state.Checked != target || state.CheckedHost != host)
+            {
+                state.Checked = target;
+                state.CheckedHost = host;
+                state.Measured = false;
+                state.Unstorable = null;
+                state.LoggedUnstorable = false;
+            }
+            if (wristHand == null || !IsNear(target, pocket, reach)) return;
+            if (!state.Measured)
+            {
+                state.Unstorable = WhyNotStorable(target, host);
+                state.Measured = true;
+            }
+            if (state.Unstorable != null)
+            {
+                LogUnstorable(state, target, pocket, reach);
+                return;
+            }
+
+            // Brought up from under the wrist, it would be going through the arm, not into the ring.
+            Vector3 point = target.SurfacePointToward(pocket.Center);
+            state.AtPocket = Vector3.Dot(point - pocket.Center, pocket.Outward) >= -UndersideMargin * BodyScale.Avatar;
+        }
+
+        // Whether the entity sits below another of the item's entities in the hierarchy.
+        private static bool IsUnderAnother(MarrowEntity entity, System.Collections.Generic.List<MarrowEntity> entities)
+        {
+            for (Transform parent = entity.transform.parent; parent != null; parent = parent.parent)
+            {
+                foreach (MarrowEntity other in entities)
+                {
+                    if (other != null && other.Pointer != entity.Pointer && other.transform.Pointer == parent.Pointer) return true;
+                }
+            }
+            return false;
         }
 
         private static Target HeldTarget(Hand hand)
@@ -1786,6 +1857,9 @@ namespace GravityGloves
         private static void LogWrist(Pocket pocket, int wrist)
         {
             pocket.LoggedWrist = true;
+            Mod.Trace($"The {SideOf(wrist)} pocket's wrist is " + (pocket.FromJoint ? "the wrist joint" : "guessed from the palm")
+                + $", {pocket.WristToPalm * 100f:0} cm from the palm"
+                + (pocket.HasElbow ? $", on a forearm of {pocket.ForearmLength * 100f:0} cm" : ", with no elbow"));
         }
 
         private static void SetRing(LineRenderer ring, float width, Color color, bool shown)

@@ -1,0 +1,129 @@
+// Stand-in for BoneLib's BoneMenu elements: each keeps its name, tooltip and value. Setting
+// Value stores it and nothing else; Change (or Press) is a user's change from the menu: it sets the
+// value, within min..max for numbers, and runs the callback.
+using System;
+using UnityEngine;
+
+namespace BoneLib.BoneMenu;
+
+public abstract class Element
+{
+    /// <summary>The colour is only what the menu would draw it in, so it isn't kept.</summary>
+    protected Element(string name, Color color)
+    {
+        Name = name;
+    }
+
+    public string Name { get; }
+    public string Tooltip { get; private set; }
+
+    public void SetTooltip(string tooltip) => Tooltip = tooltip;
+}
+
+public class BoolElement : Element
+{
+    private readonly Action<bool> _callback;
+
+    internal BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color)
+    {
+        Value = value;
+        _callback = callback;
+    }
+
+    public bool Value { get; set; }
+
+    public void Change(bool value)
+    {
+        Value = value;
+        _callback?.Invoke(value);
+    }
+}
+
+public class IntElement : Element
+{
+    private readonly Action<int> _callback;
+
+    internal IntElement(string name, Color color, int value, int increment, int minValue, int maxValue,
+        Action<int> callback) : base(name, color)
+    {
+        Value = value;
+        Increment = increment;
+        MinValue = minValue;
+        MaxValue = maxValue;
+        _callback = callback;
+    }
+
+    public int Value { get; set; }
+    public int Increment { get; }
+    public int MinValue { get; }
+    public int MaxValue { get; }
+
+    public void Change(int value)
+    {
+        Value = Math.Clamp(value, MinValue, MaxValue);
+        _callback?.Invoke(Value);
+    }
+}
+
+public class FloatElement : Element
+{
+    private readonly Action<float> _callback;
+
+    internal FloatElement(string name, Color color, float value, float increment, float minValue, float maxValue,
+        Action<float> callback) : base(name, color)
+    {
+        Value = value;
+        Increment = increment;
+        MinValue = minValue;
+        MaxValue = maxValue;
+        _callback = callback;
+    }
+
+    public float Value { get; set; }
+    public float Increment { get; }
+    public float MinValue { get; }
+    public float MaxValue { get; }
+
+    public void Change(float value)
+    {
+        Value = Math.Clamp(value, MinValue, MaxValue);
+        _callback?.Invoke(Value);
+    }
+}
+
+public class EnumElement : Element
+{
+    private readonly Action<Enum> _callback;
+
+    internal EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color)
+    {
+        Value = value;
+        _callback = callback;
+    }
+
+    public Enum Value { get; set; }
+
+    /// <summary>A user can only pick one of the options of the element's enum.</summary>
+    public void Change(Enum value)
+    {
+        if (value == null || value.GetType() != Value.GetType() || !Enum.IsDefined(value.GetType(), value))
+        {
+            throw new ArgumentException($"{value} isn't an option of {Name}.", nameof(value));
+        }
+
+        Value = value;
+        _callback?.Invoke(value);
+    }
+}
+
+public class FunctionElement : Element
+{
+    private readonly Action _callback;
+
+    internal FunctionElement(string name, Color color, Action callback) : base(name, color)
+    {
+        _callback = callback;
+    }
+
+    public void Press() => _callback?.Invoke();
+}

@@ -1,0 +1,35 @@
+// Stand-in for MelonLoader's assembly attributes: MelonInfo names the mod class a host program
+// loads, MelonGame the game it is for.
+using System;
+
+namespace MelonLoader;
+
+[AttributeUsage(AttributeTargets.Assembly)]
+public sealed class MelonInfoAttribute : Attribute
+{
+    public MelonInfoAttribute(Type type, string name, string version, string author)
+    {
+        SystemType = type;
+        Name = name;
+        Version = version;
+        Author = author;
+    }
+
+    public Type SystemType { get; }
+    public string Name { get; }
+    public string Version { get; }
+    public string Author { get; }
+}
+
+[AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+public sealed class MelonGameAttribute : Attribute
+{
+    public MelonGameAttribute(string developer, string name)
+    {
+        Developer = developer;
+        Name = name;
+    }
+
+    public string Developer { get; }
+    public string Name { get; }
+}

@@ -1,0 +1,18 @@
+// Stand-in for UnityEngine's Vector4 (the mod only builds shader values), written from the mod's calls.
+namespace UnityEngine;
+
+public struct Vector4
+{
+    public float x;
+    public float y;
+    public float z;
+    public float w;
+
+    public Vector4(float x, float y, float z, float w)
+    {
+        this.x = x;
+        this.y = y;
+        this.z = z;
+        this.w = w;
+    }
+}
