@@ -1,5 +1,6 @@
-// Stand-in for the game's physics hand (Il2CppSLZ.Marrow.Hand): what it hovers, what it holds and its
-// hover lock. Holding is a joint from the held body to the hand's body; the game's let go removes it.
+// Stand-in for the game's physics hand (Il2CppSLZ.Marrow.Hand): what it hovers (never a receiver that
+// is switched off), what it holds and its hover lock. Holding is a joint from the held body to the
+// hand's body; the game's let go removes it.
 using UnityEngine;
 
 namespace Il2CppSLZ.Marrow;
@@ -15,7 +16,9 @@ public class Hand : MonoBehaviour
 
     private Joint _hold;
 
-    public HandReciever HoveringReceiver => _mHoveringReceiver;
+    /// <summary>What the hand hovers; a receiver switched off (or destroyed) is no longer hovered.</summary>
+    public HandReciever HoveringReceiver
+        => _mHoveringReceiver != null && _mHoveringReceiver.gameObject.activeInHierarchy ? _mHoveringReceiver : null;
 
     public HandReciever AttachedReceiver { get; private set; }
 
