@@ -98,6 +98,7 @@ public sealed class GameHost
         switch (words[0])
         {
             case "prop": Put(words); break;
+            case "wall": Wall(words); break;
             case "head": Pose(Head, words, 1); break;
             case "hand": Pose(Controllers[Side(words[1])].transform, words, 2); break;
             case "grip": Controllers[Side(words[1])].GripAxis = Number(words[2]); break;
@@ -210,6 +211,14 @@ public sealed class GameHost
         }
         if (AssetWarehouse.Instance.GetCrate(barcode) == null) AssetWarehouse.Instance.AddCrate(new SpawnableCrate(barcode, Make));
         HelperMethods.SpawnCrate(barcode, place, Quaternion.identity, Vector3.one, true, null, null);
+    }
+
+    /// <summary>"wall 0 1.7 1.7 1 0.1 1.5": a piece of the level (no body), a box that wide, high and deep.</summary>
+    private static void Wall(string[] words)
+    {
+        var wall = new GameObject("wall");
+        wall.transform.position = new Vector3(Number(words[1]), Number(words[2]), Number(words[3]));
+        wall.AddComponent<BoxCollider>().size = new Vector3(Number(words[4]), Number(words[5]), Number(words[6]));
     }
 
     private static GameObject MakeProp(string name, Dictionary<string, string> options)
