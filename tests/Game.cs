@@ -1,6 +1,7 @@
 // Starts the mod in the example's host for one test, in a folder of its own (so its preferences
 // file is its own), with the console's lines kept for the test to read.
 using GravityGloves.Example;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,6 +15,10 @@ public sealed class Game : IDisposable
 
     public Game(params string[] lines)
     {
+        // The games of a test run share one world: an earlier game's gloves left their beams and
+        // hum in it, kept across level loads, so they go first.
+        foreach (GameObject left in GameHost.Every<GameObject>().Where(o => o.name.StartsWith("Gravity Gloves Beam") || o.name == "Gravity Gloves Hum"))
+            UnityEngine.Object.Destroy(left);
         _folder = Directory.CreateTempSubdirectory("gravity-gloves-").FullName;
         Directory.SetCurrentDirectory(_folder);
         Console.SetOut(Output);

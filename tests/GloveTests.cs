@@ -13,16 +13,6 @@ public class GloveTests
     /// <summary>Aimed, then locked with the grip and flicked up.</summary>
     private static readonly string[] Flicked = [.. Aimed, "grip right 1", "wait 0.1", "turn right 60 0.1"];
 
-    public GloveTests() => ClearLeftovers();
-
-    /// <summary>A game's gloves leave their beam and hum behind in the world the next test's game starts in
-    /// (tests/Game.cs keeps one world for every game in the process), so they go before each test.</summary>
-    internal static void ClearLeftovers()
-    {
-        foreach (GameObject left in GameHost.Every<GameObject>().Where(o => o.name.StartsWith("Gravity Gloves Beam") || o.name == "Gravity Gloves Hum"))
-            UnityEngine.Object.Destroy(left);
-    }
-
     private static bool Glows(string prop) => GameHost.Glows(GameHost.Find(prop));
 
     private static float Speed(string prop) => GameHost.Find(prop).GetComponent<Rigidbody>().velocity.magnitude;

@@ -9,8 +9,6 @@ public class LookTests
     /// <summary>The right glove locked onto a crate 2.6 m away.</summary>
     private static readonly string[] Locked = ["set Gloves = Right", "prop crate 0 1.2 3", "hand right 0.2 1.2 0.4", "wait 0.1", "grip right 1", "wait 0.2"];
 
-    public LookTests() => GloveTests.ClearLeftovers();
-
     private static Renderer Glow() => GameHost.Find("crate").GetComponentsInChildren<Renderer>().FirstOrDefault(r => r.name == "Gravity Gloves Glow" && r.enabled);
 
     private static bool Shows(string name) => GameHost.Every<Renderer>().Any(r => r.name == name && r.enabled);
