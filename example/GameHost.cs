@@ -129,12 +129,14 @@ public sealed class GameHost
             Rigidbody body = entity.GetComponent<Rigidbody>();
             string holder = Hands[0] != null && Holds(Hands[0], entity) ? "left hand" : Hands[1] != null && Holds(Hands[1], entity) ? "right hand" : "no hand";
             text.Append($"prop {entity.name}: at {entity.transform.position}, speed {body.velocity.magnitude:0.00}, "
-                + $"{(entity.gameObject.activeInHierarchy ? "active" : "inactive")}, held by {holder}{(Glows(entity) ? ", glowing" : "")}\n");
+                + $"{(entity.gameObject.activeInHierarchy ? "active" : "inactive")}, held by {holder}"
+                + $"{(Glow(entity) is { } glow ? ", glowing " + Text(glow.sharedMaterial.color) : "")}\n");
         }
         for (int side = 0; side < 2; side++)
         {
             LineRenderer beam = Beam(side);
-            text.Append($"{SideName(side)} beam: {(beam == null ? "none" : $"{beam.GetPosition(0)} to {beam.GetPosition(beam.positionCount - 1)}")}\n");
+            text.Append($"{SideName(side)} beam: {(beam == null ? "none" : $"{beam.GetPosition(0)} to "
+                + $"{beam.GetPosition(beam.positionCount - 1)}, {Text(beam.colorGradient.colorKeys[0].color)}")}\n");
         }
         var playing = Every<AudioSource>().Where(s => s.isPlaying).Select(s => s.clip.name).ToList();
         text.Append($"playing: {(playing.Count > 0 ? string.Join(", ", playing) : "nothing")}\n");
@@ -162,8 +164,13 @@ public sealed class GameHost
         return held != null && held.GetComponentInParent<MarrowEntity>() == entity;
     }
 
-    public static bool Glows(MarrowEntity entity)
-        => entity.gameObject.GetComponentsInChildren<Renderer>().Any(r => r.enabled && r.gameObject.name == "Gravity Gloves Glow");
+    public static bool Glows(MarrowEntity entity) => Glow(entity) != null;
+
+    /// <summary>The glow drawn over the prop, if it glows.</summary>
+    public static Renderer Glow(MarrowEntity entity)
+        => entity.gameObject.GetComponentsInChildren<Renderer>().FirstOrDefault(r => r.enabled && r.gameObject.name == "Gravity Gloves Glow");
+
+    private static string Text(Color c) => $"colour ({c.r:0.00}, {c.g:0.00}, {c.b:0.00}, {c.a:0.00})";
 
     /// <summary>The beam drawn nearest this hand, if one shows.</summary>
     public LineRenderer Beam(int side)

@@ -160,10 +160,10 @@ public class GloveTests
         Assert.Equal(0f, Speed("box"));
         game.Do("grip right 1", "wait 0.1", "turn right 60 0.1", "forcepull right box", "wait 0.02");
         Assert.Equal(0f, Speed("box"));
-        Assert.Null(GameHost.Find("box").GetComponent<ForcePullGrip>().FarHoveringHand);
+        Assert.Null(game.Host.Hands[1].HoveringReceiver);
         game.Do("wait 2", "forcepull right box", "wait 0.02");
         Assert.Equal(6f, Speed("box"), 2);
-        Assert.Equal(game.Host.Hands[1], GameHost.Find("box").GetComponent<ForcePullGrip>().FarHoveringHand);
+        Assert.Equal(GameHost.Find("box").GetComponent<Grip>(), game.Host.Hands[1].HoveringReceiver);
     }
 
     /// <summary>Where the crate is 0.2 s after a flick that pulls it, set up by the lines.</summary>

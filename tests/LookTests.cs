@@ -9,7 +9,7 @@ public class LookTests
     /// <summary>The right glove locked onto a crate 2.6 m away.</summary>
     private static readonly string[] Locked = ["set Gloves = Right", "prop crate 0 1.2 3", "hand right 0.2 1.2 0.4", "wait 0.1", "grip right 1", "wait 0.2"];
 
-    private static Renderer Glow() => GameHost.Find("crate").GetComponentsInChildren<Renderer>().FirstOrDefault(r => r.name == "Gravity Gloves Glow" && r.enabled);
+    private static Renderer Glow() => GameHost.Glow(GameHost.Find("crate"));
 
     private static bool Shows(string name) => GameHost.Every<Renderer>().Any(r => r.name == name && r.enabled);
 
@@ -18,7 +18,7 @@ public class LookTests
     {
         using var game = new Game(["set Colour hue (deg) = 210", "set Colour saturation (%) = 50", "set Glow intensity (%) = 100",
             "set Line length (%) = 100", "set Debug view = true", .. Locked]);
-        Color glow = Glow().sharedMaterial.GetColor("_Color");
+        Color glow = Glow().sharedMaterial.color;
         Assert.Equal((0.55, 0.8, 1.0), (Math.Round(glow.r, 2), Math.Round(glow.g, 2), Math.Round(glow.b, 2)));
         Assert.InRange(glow.a, 0.24f, 0.3f);
         LineRenderer beam = game.Host.Beam(1);

@@ -18,7 +18,7 @@ namespace Il2CppSystem
 
     public class Type(System.Type type)
     {
-        public System.Type Managed { get; } = type;
+        internal System.Type Managed { get; } = type;
 
         public string Name => Managed.Name;
     }

@@ -22,6 +22,5 @@ namespace Il2CppInterop.Runtime.InteropTypes.Fields
     /// <summary>A field of a game type as the interop exposes it (the mod imports the namespace only).</summary>
     public sealed class Il2CppReferenceField<T>
     {
-        public T Value { get; set; }
     }
 }

@@ -38,7 +38,7 @@ public class Grip : HandReciever
     public bool IsInteractionDisabled { get; set; }
 
     /// <summary>The last score of a hand's pose against this grip: 1 at its target, less further away.</summary>
-    public float Score { get; private set; }
+    internal float Score { get; private set; }
 
     private Transform Target => targetTransform != null ? targetTransform : transform;
 
@@ -132,11 +132,12 @@ public class ForcePullGrip : MonoBehaviour
 
     public Grip _grip;
 
-    /// <summary>The hand that last hovered over this grip from afar.</summary>
-    public Hand FarHoveringHand { get; private set; }
-
+    /// <summary>A hand hovers the grip from afar: unless its hover is locked, it hovers this grip.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnFarHandHoverUpdate(Hand hand) => FarHoveringHand = hand;
+    public void OnFarHandHoverUpdate(Hand hand)
+    {
+        if (hand.HoverLocks == 0) hand._mHoveringReceiver = _grip;
+    }
 
     /// <summary>The game's own force pull: the object flies straight toward the hand.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -23,7 +23,7 @@ public class Hand : MonoBehaviour
     public HandReciever AttachedReceiver { get; private set; }
 
     /// <summary>How many hover locks are held on the hand; it hovers nothing new while any is.</summary>
-    public int HoverLocks { get; private set; }
+    internal int HoverLocks { get; private set; }
 
     public bool HasAttachedObject() => AttachedReceiver != null;
 

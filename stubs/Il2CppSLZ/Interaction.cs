@@ -62,7 +62,7 @@ public class MarrowEntity : MonoBehaviour
     public bool IsCollidersEnabled => !IsHidden;
 
     /// <summary>Whether the entity's zone trackers are forced on.</summary>
-    public bool TrackersEnabled { get; private set; } = true;
+    internal bool TrackersEnabled { get; private set; } = true;
 
     public void Hide(bool hide, bool includeColliders)
     {

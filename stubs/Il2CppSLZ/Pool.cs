@@ -12,7 +12,7 @@ public class Poolee : MonoBehaviour
 {
     public SpawnableCrate SpawnableCrate { get; internal set; }
 
-    public bool IsDespawned { get; internal set; }
+    internal bool IsDespawned { get; set; }
 }
 
 public class Pool : Il2CppSystem.Object

@@ -68,7 +68,7 @@ public class Haptor
 public class InventoryHand : MonoBehaviour
 {
     /// <summary>How many unlocks the inventory was told to let through.</summary>
-    public int IgnoredUnlocks { get; private set; }
+    internal int IgnoredUnlocks { get; private set; }
 
     public void IgnoreUnlock() => IgnoredUnlocks++;
 }

@@ -19,7 +19,7 @@ namespace Il2CppSLZ.Marrow.Warehouse
     {
         public Barcode Barcode { get; protected init; }
 
-        public bool IsLoaded { get; internal set; }
+        internal bool IsLoaded { get; set; }
     }
 
     public class SpawnableCrate : Crate
@@ -73,6 +73,6 @@ namespace Il2CppSLZ.Marrow.Data
     /// <summary>What to spawn: a crate.</summary>
     public class Spawnable(SpawnableCrate crate)
     {
-        public SpawnableCrate crate { get; } = crate;
+        internal SpawnableCrate crate { get; } = crate;
     }
 }

@@ -11,14 +11,10 @@ public sealed class MelonInfoAttribute : Attribute
     {
         SystemType = type;
         Name = name;
-        Version = version;
-        Author = author;
     }
 
     public Type SystemType { get; }
     public string Name { get; }
-    public string Version { get; }
-    public string Author { get; }
 }
 
 [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
@@ -26,10 +22,5 @@ public sealed class MelonGameAttribute : Attribute
 {
     public MelonGameAttribute(string developer, string name)
     {
-        Developer = developer;
-        Name = name;
     }
-
-    public string Developer { get; }
-    public string Name { get; }
 }

@@ -21,7 +21,7 @@ public sealed class Transform : Component
         set => SetParent(value, true);
     }
 
-    public Transform root => _parent == null ? this : _parent.root;
+    internal Transform root => _parent == null ? this : _parent.root;
 
     public Vector3 position
     {
@@ -40,8 +40,6 @@ public sealed class Transform : Component
     public Vector3 forward => rotation * Vector3.forward;
 
     public Vector3 right => rotation * Vector3.right;
-
-    public Vector3 up => rotation * Vector3.up;
 
     public void SetParent(Transform newParent, bool worldPositionStays)
     {

@@ -15,7 +15,7 @@ public abstract class Element
     }
 
     public string Name { get; }
-    public string Tooltip { get; private set; }
+    internal string Tooltip { get; private set; }
 
     public void SetTooltip(string tooltip) => Tooltip = tooltip;
 }
@@ -42,25 +42,23 @@ public class BoolElement : Element
 public class IntElement : Element
 {
     private readonly Action<int> _callback;
+    private readonly int _min;
+    private readonly int _max;
 
     internal IntElement(string name, Color color, int value, int increment, int minValue, int maxValue,
         Action<int> callback) : base(name, color)
     {
         Value = value;
-        Increment = increment;
-        MinValue = minValue;
-        MaxValue = maxValue;
+        _min = minValue;
+        _max = maxValue;
         _callback = callback;
     }
 
     public int Value { get; set; }
-    public int Increment { get; }
-    public int MinValue { get; }
-    public int MaxValue { get; }
 
     public void Change(int value)
     {
-        Value = Math.Clamp(value, MinValue, MaxValue);
+        Value = Math.Clamp(value, _min, _max);
         _callback?.Invoke(Value);
     }
 }
@@ -68,25 +66,23 @@ public class IntElement : Element
 public class FloatElement : Element
 {
     private readonly Action<float> _callback;
+    private readonly float _min;
+    private readonly float _max;
 
     internal FloatElement(string name, Color color, float value, float increment, float minValue, float maxValue,
         Action<float> callback) : base(name, color)
     {
         Value = value;
-        Increment = increment;
-        MinValue = minValue;
-        MaxValue = maxValue;
+        _min = minValue;
+        _max = maxValue;
         _callback = callback;
     }
 
     public float Value { get; set; }
-    public float Increment { get; }
-    public float MinValue { get; }
-    public float MaxValue { get; }
 
     public void Change(float value)
     {
-        Value = Math.Clamp(value, MinValue, MaxValue);
+        Value = Math.Clamp(value, _min, _max);
         _callback?.Invoke(Value);
     }
 }

@@ -14,12 +14,9 @@ public sealed class AudioClip : Object
     /// <summary>Samples per channel.</summary>
     public int samples { get; private set; }
 
-    public int channels { get; private set; }
+    internal int channels { get; private set; }
 
-    public int frequency { get; private set; }
-
-    /// <summary>Its length in seconds.</summary>
-    public float length => (float)samples / frequency;
+    internal int frequency { get; private set; }
 
     /// <summary>A silent clip of lengthSamples samples per channel (streaming makes no difference here).</summary>
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
@@ -42,14 +39,6 @@ public sealed class AudioClip : Object
     {
         if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
         for (int i = 0; i < data.Length; i++) _data[(offsetSamples * channels + i) % _data.Length] = data[i];
-        return true;
-    }
-
-    /// <summary>Fills data from sample offsetSamples on, wrapping round past the end, as Unity does.</summary>
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-        for (int i = 0; i < data.Length; i++) data[i] = _data[(offsetSamples * channels + i) % _data.Length];
         return true;
     }
 }

@@ -11,10 +11,10 @@ public class Gradient
 
     public Gradient() { }
 
-    /// <summary>Copies of the keys last given to SetKeys.</summary>
+    /// <summary>A copy of the colour keys last given to SetKeys.</summary>
     public Il2CppStructArray<GradientColorKey> colorKeys => _colorKeys.ToArray();
 
-    public Il2CppStructArray<GradientAlphaKey> alphaKeys => _alphaKeys.ToArray();
+    internal Il2CppStructArray<GradientAlphaKey> alphaKeys => _alphaKeys.ToArray();
 
     /// <summary>Keeps copies of both key lists, so the caller may reuse its arrays.</summary>
     public void SetKeys(Il2CppStructArray<GradientColorKey> colorKeys, Il2CppStructArray<GradientAlphaKey> alphaKeys)

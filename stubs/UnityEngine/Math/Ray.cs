@@ -10,7 +10,7 @@ public struct Ray
         this.direction = direction.normalized;
     }
 
-    public Vector3 origin { get; }
+    internal Vector3 origin { get; }
 
-    public Vector3 direction { get; }
+    internal Vector3 direction { get; }
 }

@@ -35,7 +35,7 @@ public sealed class Material : Object
     /// <summary>The "_Color" property.</summary>
     public Color color
     {
-        get => GetColor("_Color");
+        get => _vectors.TryGetValue("_Color", out Vector4 v) ? new Color(v.x, v.y, v.z, v.w) : default;
         set => SetColor("_Color", value);
     }
 
@@ -48,20 +48,5 @@ public sealed class Material : Object
 
     public void SetFloat(string name, float value) => _floats[name] = value;
 
-    /// <summary>The colour last set by that name (by SetColor or SetVector), or clear black.</summary>
-    public Color GetColor(string name)
-    {
-        Vector4 v = GetVector(name);
-        return new Color(v.x, v.y, v.z, v.w);
-    }
-
-    /// <summary>The vector last set by that name (by SetVector or SetColor), or zero.</summary>
-    public Vector4 GetVector(string name) => _vectors.TryGetValue(name, out Vector4 value) ? value : default;
-
-    /// <summary>The float last set by that name, or zero.</summary>
-    public float GetFloat(string name) => _floats.TryGetValue(name, out float value) ? value : 0f;
-
     public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-
-    public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 }

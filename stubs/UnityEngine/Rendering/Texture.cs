@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Texture and Texture2D: a size, filter and wrap modes, and for a Texture2D
-// the pixels it is given, kept (rows from the bottom, each width long). Nothing is uploaded.
+// Stand-in for UnityEngine.Texture and Texture2D: filter and wrap modes, and for a Texture2D the
+// pixels it is given, kept (rows from the bottom). Nothing is uploaded.
 using System;
 using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -27,9 +27,6 @@ public class Texture : Object
 {
     protected Texture() { }
 
-    public int width { get; protected set; }
-
-    public int height { get; protected set; }
 
     public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 
@@ -44,13 +41,8 @@ public sealed class Texture2D : Texture
 
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
     {
-        this.width = width;
-        this.height = height;
-        format = textureFormat;
         _pixels = new Color[width * height];
     }
-
-    public TextureFormat format { get; }
 
     /// <summary>Copies in width times height colours, row by row from the bottom.</summary>
     public void SetPixels(Il2CppStructArray<Color> colors)
@@ -59,9 +51,6 @@ public sealed class Texture2D : Texture
             throw new ArgumentException("Texture2D.SetPixels: the array must hold at least width * height colours");
         _pixels = colors.Take(_pixels.Length).ToArray();
     }
-
-    /// <summary>A copy of the pixels as last set.</summary>
-    public Il2CppStructArray<Color> GetPixels() => _pixels.ToArray();
 
     /// <summary>Unity's upload to the graphics card; nothing to do here.</summary>
     public void Apply() { }
