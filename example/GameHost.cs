@@ -30,7 +30,9 @@ public sealed class GameHost
 
     private readonly TextWriter _out;
     private int _level;
-    private float _physicsTime;
+    /// <summary>Time run since the last physics step.</summary>
+    private float _physicsDue;
+    private Vector3 _walk;
 
     public GameHost(TextWriter output) => _out = output;
 
@@ -79,12 +81,13 @@ public sealed class GameHost
         Time.unscaledDeltaTime = FrameTime;
         Time.unscaledTime += FrameTime;
         Time.time += FrameTime;
-        while (_physicsTime + Time.fixedDeltaTime <= Time.time)
+        for (_physicsDue += FrameTime; _physicsDue >= Time.fixedDeltaTime; _physicsDue -= Time.fixedDeltaTime)
         {
-            _physicsTime += Time.fixedDeltaTime;
             Mod.OnFixedUpdate();
             Physics.Simulate(Time.fixedDeltaTime);
         }
+        Transform vrRoot = Player.ControllerRig?.vrRoot;
+        if (vrRoot != null) vrRoot.position += _walk * FrameTime;
         FollowControllers();
         Mod.OnUpdate();
     }
@@ -104,6 +107,7 @@ public sealed class GameHost
             case "grip": Controllers[Side(words[1])].GripAxis = Number(words[2]); break;
             case "trigger": Controllers[Side(words[1])].TriggerAxis = Number(words[2]); break;
             case "turn": Turn(Side(words[1]), Number(words[2]), Number(words[3])); break;
+            case "walk": _walk = new Vector3(Number(words[1]), 0f, Number(words[2])); break;
             case "grab": Grab(Hands[Side(words[1])], Find(words[2])); break;
             case "letgo": Hands[Side(words[1])].DetachObject(); break;
             case "forcepull": ForcePull(Hands[Side(words[1])], Find(words[2])); break;

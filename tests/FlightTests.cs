@@ -31,6 +31,19 @@ public class FlightTests
         Assert.True(crate.position.y < 1f);
     }
 
+    [Theory]
+    [InlineData(100, true)]
+    [InlineData(0, false)]
+    public void UnguidedFlightAimsWhereTheWalkingPlayersHandWillBeByHandPrediction(int prediction, bool meetsTheHand)
+    {
+        using var game = new Game("set Gloves = Right", "set Hand tracking (%) = 0", "set Slowdown amount (%) = 0",
+            "set Float time (s) = 0", $"set Hand prediction (%) = {prediction}", "prop crate 0 1.2 4 mass=2 size=0.3",
+            "hand right 0.2 1.2 0.4", "wait 0.1", "grip right 1", "wait 0.3", "walk 1.5 0", "wait 0.3",
+            "turn right 60 0.1", "grip right 0", "wait 0.55");
+        float miss = Mathf.Abs(GameHost.Find("crate").transform.position.x - Palm(game).x);
+        Assert.Equal(meetsTheHand, miss < 0.2f);
+    }
+
     [Fact]
     public void ReachTickThenTheGameGrabOnArrivalGivesTheCatchThumpAndHaptic()
     {
