@@ -2,6 +2,7 @@
 // Value stores it and nothing else; Change (or Press) is a user's change from the menu: it sets the
 // value, within min..max for numbers, and runs the callback.
 using System;
+using System.Numerics;
 using UnityEngine;
 
 namespace BoneLib.BoneMenu;
@@ -39,14 +40,15 @@ public class BoolElement : Element
     }
 }
 
-public class IntElement : Element
+/// <summary>A number the user picks within min..max.</summary>
+public abstract class NumberElement<T> : Element where T : INumber<T>
 {
-    private readonly Action<int> _callback;
-    private readonly int _min;
-    private readonly int _max;
+    private readonly Action<T> _callback;
+    private readonly T _min;
+    private readonly T _max;
 
-    internal IntElement(string name, Color color, int value, int increment, int minValue, int maxValue,
-        Action<int> callback) : base(name, color)
+    private protected NumberElement(string name, Color color, T value, T minValue, T maxValue, Action<T> callback)
+        : base(name, color)
     {
         Value = value;
         _min = minValue;
@@ -54,37 +56,25 @@ public class IntElement : Element
         _callback = callback;
     }
 
-    public int Value { get; set; }
+    public T Value { get; set; }
 
-    public void Change(int value)
+    public void Change(T value)
     {
-        Value = Math.Clamp(value, _min, _max);
+        Value = T.Clamp(value, _min, _max);
         _callback?.Invoke(Value);
     }
 }
 
-public class FloatElement : Element
+public class IntElement : NumberElement<int>
 {
-    private readonly Action<float> _callback;
-    private readonly float _min;
-    private readonly float _max;
+    internal IntElement(string name, Color color, int value, int minValue, int maxValue, Action<int> callback)
+        : base(name, color, value, minValue, maxValue, callback) { }
+}
 
-    internal FloatElement(string name, Color color, float value, float increment, float minValue, float maxValue,
-        Action<float> callback) : base(name, color)
-    {
-        Value = value;
-        _min = minValue;
-        _max = maxValue;
-        _callback = callback;
-    }
-
-    public float Value { get; set; }
-
-    public void Change(float value)
-    {
-        Value = Math.Clamp(value, _min, _max);
-        _callback?.Invoke(Value);
-    }
+public class FloatElement : NumberElement<float>
+{
+    internal FloatElement(string name, Color color, float value, float minValue, float maxValue, Action<float> callback)
+        : base(name, color, value, minValue, maxValue, callback) { }
 }
 
 public class EnumElement : Element

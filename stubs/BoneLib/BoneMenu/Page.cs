@@ -43,11 +43,11 @@ public class Page
 
     public IntElement CreateInt(string name, Color color, int value, int increment, int minValue, int maxValue,
         Action<int> callback)
-        => Add(new IntElement(name, color, value, increment, minValue, maxValue, callback));
+        => Add(new IntElement(name, color, value, minValue, maxValue, callback));
 
     public FloatElement CreateFloat(string name, Color color, float value, float increment, float minValue,
         float maxValue, Action<float> callback)
-        => Add(new FloatElement(name, color, value, increment, minValue, maxValue, callback));
+        => Add(new FloatElement(name, color, value, minValue, maxValue, callback));
 
     public EnumElement CreateEnum(string name, Color color, Enum value, Action<Enum> callback)
         => Add(new EnumElement(name, color, value, callback));

@@ -53,6 +53,16 @@ public struct Bounds
             && point.z >= min.z && point.z <= max.z;
     }
 
+    /// <summary>The box around this one's 8 corners, each carried by place (into another space).</summary>
+    internal Bounds Through(Func<Vector3, Vector3> place)
+    {
+        Bounds around = new(place(center - extents), Vector3.zero);
+        for (int i = 1; i < 8; i++)
+            around.Encapsulate(place(center + new Vector3((i & 1) == 0 ? -extents.x : extents.x,
+                (i & 2) == 0 ? -extents.y : extents.y, (i & 4) == 0 ? -extents.z : extents.z)));
+        return around;
+    }
+
     private void SetMinMax(Vector3 min, Vector3 max)
     {
         extents = (max - min) * 0.5f;

@@ -104,12 +104,7 @@ public struct Vector3
         double angle = Math.Acos(Math.Clamp((double)Dot(from, to), -1.0, 1.0));
         double turn = Math.Clamp((double)maxRadiansDelta, angle - Math.PI, angle);
 
-        float length = fromLength;
-        float lengthChange = toLength - fromLength;
-        if (Math.Abs(lengthChange) <= maxMagnitudeDelta) length = toLength;
-        else length += Math.Sign(lengthChange) * maxMagnitudeDelta;
-
-        return Turn(from, to, turn) * length;
+        return Turn(from, to, turn) * Mathf.MoveTowards(fromLength, toLength, maxMagnitudeDelta);
     }
 
     /// <summary>

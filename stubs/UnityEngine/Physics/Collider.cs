@@ -48,23 +48,11 @@ public class Collider : Component
     internal bool Counts(int layerMask, QueryTriggerInteraction triggers)
         => IsLive && (layerMask & (1 << gameObject.layer)) != 0 && !(isTrigger && triggers == QueryTriggerInteraction.Ignore);
 
-    /// <summary>The bounds of a box (centre and size in the transform's space) at the pose.</summary>
-    internal Bounds BoxAt(Vector3 position, Quaternion rotation, Vector3 center, Vector3 size)
+    /// <summary>The bounds of a box of that size, centred on the transform, at the pose.</summary>
+    internal Bounds BoxAt(Vector3 position, Quaternion rotation, Vector3 size)
     {
         Vector3 scale = transform.lossyScale;
-        Vector3 half = size * 0.5f;
-        Bounds box = default;
-        for (int corner = 0; corner < 8; corner++)
-        {
-            Vector3 local = center + new Vector3(
-                (corner & 1) == 0 ? -half.x : half.x,
-                (corner & 2) == 0 ? -half.y : half.y,
-                (corner & 4) == 0 ? -half.z : half.z);
-            Vector3 world = position + rotation * Vector3.Scale(scale, local);
-            if (corner == 0) box = new Bounds(world, Vector3.zero);
-            else box.Encapsulate(world);
-        }
-        return box;
+        return new Bounds(Vector3.zero, size).Through(local => position + rotation * Vector3.Scale(scale, local));
     }
 
     protected internal override void Awake() => All.Add(this);

@@ -7,7 +7,7 @@ public sealed class BoxCollider : Collider
 {
     public Vector3 size { get; set; } = Vector3.one;
 
-    internal override Bounds BoundsAt(Vector3 position, Quaternion rotation) => BoxAt(position, rotation, Vector3.zero, size);
+    internal override Bounds BoundsAt(Vector3 position, Quaternion rotation) => BoxAt(position, rotation, size);
 }
 
 /// <summary>There is no mesh here: a mesh collider answers as a one-metre box.</summary>
@@ -15,5 +15,5 @@ public sealed class MeshCollider : Collider
 {
     public bool convex { get; set; }
 
-    internal override Bounds BoundsAt(Vector3 position, Quaternion rotation) => BoxAt(position, rotation, Vector3.zero, Vector3.one);
+    internal override Bounds BoundsAt(Vector3 position, Quaternion rotation) => BoxAt(position, rotation, Vector3.one);
 }

@@ -72,20 +72,6 @@ public sealed class LineRenderer : Renderer
 
     public int numCapVertices { get; set; }
 
-    /// <summary>The box around the points (through the transform unless in world space), grown by the widest width.</summary>
-    public override Bounds bounds
-    {
-        get
-        {
-            if (_positions.Length == 0) return base.bounds;
-            Vector3 At(int i) => useWorldSpace ? _positions[i] : transform.TransformPoint(_positions[i]);
-            Bounds box = new(At(0), Vector3.zero);
-            for (int i = 1; i < _positions.Length; i++) box.Encapsulate(At(i));
-            box.Expand(Math.Max(Math.Abs(startWidth), Math.Abs(endWidth)) * Math.Abs(widthMultiplier));
-            return box;
-        }
-    }
-
     protected override bool HasSomethingToDraw => _positions.Length >= 2;
 
     private static Gradient Copy(Gradient source)

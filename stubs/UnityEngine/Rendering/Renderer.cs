@@ -44,22 +44,6 @@ public class Renderer : Component
     public bool isVisible => enabled && gameObject.activeInHierarchy && HasSomethingToDraw;
 
     protected virtual bool HasSomethingToDraw => false;
-
-    /// <summary>A box in a transform's space carried into world space: the box around its 8 corners.</summary>
-    internal static Bounds ToWorld(Bounds local, Transform through)
-    {
-        Vector3 c = local.center, e = local.extents;
-        Bounds world = new(through.TransformPoint(c - e), Vector3.zero);
-        for (int i = 1; i < 8; i++)
-        {
-            Vector3 corner = new(
-                (i & 1) == 0 ? c.x - e.x : c.x + e.x,
-                (i & 2) == 0 ? c.y - e.y : c.y + e.y,
-                (i & 4) == 0 ? c.z - e.z : c.z + e.z);
-            world.Encapsulate(through.TransformPoint(corner));
-        }
-        return world;
-    }
 }
 
 public sealed class MeshRenderer : Renderer
@@ -74,7 +58,7 @@ public sealed class MeshRenderer : Renderer
     }
 
     /// <summary>The mesh filter's mesh bounds, through this object's transform.</summary>
-    public override Bounds bounds => Mesh is { } mesh ? ToWorld(mesh.bounds, transform) : base.bounds;
+    public override Bounds bounds => Mesh is { } mesh ? mesh.bounds.Through(transform.TransformPoint) : base.bounds;
 
     protected override bool HasSomethingToDraw => Mesh is { } mesh && mesh.VertexCount > 0;
 }

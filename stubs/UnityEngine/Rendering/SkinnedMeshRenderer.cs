@@ -37,7 +37,7 @@ public sealed class SkinnedMeshRenderer : Renderer
         set => _localBounds = value;
     }
 
-    public override Bounds bounds => ToWorld(localBounds, rootBone != null ? rootBone : transform);
+    public override Bounds bounds => localBounds.Through((rootBone != null ? rootBone : transform).TransformPoint);
 
     protected override bool HasSomethingToDraw => sharedMesh != null && sharedMesh.VertexCount > 0;
 
