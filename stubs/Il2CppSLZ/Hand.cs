@@ -34,9 +34,11 @@ public class Hand : MonoBehaviour
         if (HoverLocks > 0) HoverLocks--;
     }
 
+    /// <summary>Holds by the grip; holding by the same grip again only rebuilds the joint, keeping the grip's hold.</summary>
     internal void Attach(Grip grip, Rigidbody host)
     {
-        DetachObject();
+        if (AttachedReceiver != grip) DetachObject();
+        else if (_hold != null) Object.Destroy(_hold);
         AttachedReceiver = grip;
         if (host == null || rb == null) return;
         _hold = host.gameObject.AddComponent<Joint>();
