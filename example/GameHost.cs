@@ -134,7 +134,7 @@ public sealed class GameHost
             string holder = Hands[0] != null && Holds(Hands[0], entity) ? "left hand" : Hands[1] != null && Holds(Hands[1], entity) ? "right hand" : "no hand";
             text.Append($"prop {entity.name}: at {entity.transform.position}, speed {body.velocity.magnitude:0.00}, "
                 + $"{(entity.gameObject.activeInHierarchy ? "active" : "inactive")}, held by {holder}"
-                + $"{(Glow(entity) is { } glow ? ", glowing " + Text(glow.sharedMaterial.color) : "")}\n");
+                + $"{(Glow(entity) is { } glow ? ", glowing " + Text(GlowColour(glow.sharedMaterial)) : "")}\n");
         }
         for (int side = 0; side < 2; side++)
         {
@@ -173,6 +173,10 @@ public sealed class GameHost
     /// <summary>The glow drawn over the prop, if it glows.</summary>
     public static Renderer Glow(MarrowEntity entity)
         => entity.gameObject.GetComponentsInChildren<Renderer>().FirstOrDefault(r => r.enabled && r.gameObject.name == "Gravity Gloves Glow");
+
+    /// <summary>The colour a glow was drawn with, from whichever colour property its shader has.</summary>
+    private static Color GlowColour(Material material)
+        => material.GetColor(new[] { "_BaseColor", "_HologramColor" }.FirstOrDefault(material.HasProperty) ?? "_Color");
 
     private static string Text(Color c) => $"colour ({c.r:0.00}, {c.g:0.00}, {c.b:0.00}, {c.a:0.00})";
 

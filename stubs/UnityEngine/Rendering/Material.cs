@@ -35,12 +35,15 @@ public sealed class Material : Object
     /// <summary>The "_Color" property.</summary>
     public Color color
     {
-        get => _vectors.TryGetValue("_Color", out Vector4 v) ? new Color(v.x, v.y, v.z, v.w) : default;
+        get => GetColor("_Color");
         set => SetColor("_Color", value);
     }
 
     /// <summary>Whether the shader has a property of that name.</summary>
     public bool HasProperty(string name) => shader != null && shader.Has(name);
+
+    /// <summary>The colour set under that name, or clear black if none was.</summary>
+    public Color GetColor(string name) => _vectors.TryGetValue(name, out Vector4 v) ? new Color(v.x, v.y, v.z, v.w) : default;
 
     public void SetColor(string name, Color value) => _vectors[name] = new Vector4(value.r, value.g, value.b, value.a);
 
