@@ -182,11 +182,15 @@ public sealed class GameHost
 
     /// <summary>The beam drawn nearest this hand, if one shows.</summary>
     public LineRenderer Beam(int side)
-        => Every<LineRenderer>()
+    {
+        float From(LineRenderer line, int hand)
+            => Vector3.Distance(line.GetPosition(line.positionCount - 1), Hands[hand].palmPositionTransform.position);
+        return Every<LineRenderer>()
             .Where(l => l.name == "Gravity Gloves Beam Core" && l.enabled && l.gameObject.activeInHierarchy && l.positionCount > 1)
-            .OrderBy(l => Vector3.Distance(l.GetPosition(l.positionCount - 1), Hands[side].palmPositionTransform.position))
-            .FirstOrDefault(l => Vector3.Distance(l.GetPosition(l.positionCount - 1), Hands[side].palmPositionTransform.position)
-                < Vector3.Distance(l.GetPosition(l.positionCount - 1), Hands[1 - side].palmPositionTransform.position));
+            .Where(l => From(l, side) < From(l, 1 - side))
+            .OrderBy(l => From(l, side))
+            .FirstOrDefault();
+    }
 
     /// <summary>The menu element with this name on the mod's latest page tree.</summary>
     public static T Element<T>(string name) where T : Element

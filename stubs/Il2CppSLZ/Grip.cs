@@ -74,7 +74,7 @@ public class Grip : HandReciever
 
     public void OnHandHoverBegin(Hand hand, bool isInstant)
     {
-        if (!_states.ContainsKey(hand)) _states[hand] = new HandGripState();
+        _states.TryAdd(hand, new HandGripState());
         if (hand.HoverLocks == 0) hand._mHoveringReceiver = this;
     }
 
@@ -88,7 +88,7 @@ public class Grip : HandReciever
     public void OnGrabConfirm(Hand hand, bool isInstant)
     {
         if (hand._mHoveringReceiver != this) return;
-        if (!_states.ContainsKey(hand)) _states[hand] = new HandGripState();
+        _states.TryAdd(hand, new HandGripState());
         hand.Attach(this, GetComponentInParent<Rigidbody>());
     }
 

@@ -89,7 +89,7 @@ public class MarrowEntity : MonoBehaviour
 
     public void ForceEnableTrackers(bool enable) => TrackersEnabled = enable;
 
-    /// <summary>The game culls or uncults the entity: each behaviour and cullable is told, and a
+    /// <summary>The game culls or unculls the entity: each behaviour and cullable is told, and a
     /// culled entity is switched off unless that is prevented.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnCullResolve(bool isCulled)

@@ -21,38 +21,14 @@ public abstract class Element
     public void SetTooltip(string tooltip) => Tooltip = tooltip;
 }
 
-public class BoolElement : Element
-{
-    private readonly Action<bool> _callback;
-
-    internal BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color)
-    {
-        Value = value;
-        _callback = callback;
-    }
-
-    public bool Value { get; set; }
-
-    public void Change(bool value)
-    {
-        Value = value;
-        _callback?.Invoke(value);
-    }
-}
-
-/// <summary>A number the user picks within min..max.</summary>
-public abstract class NumberElement<T> : Element where T : INumber<T>
+/// <summary>An element with a value the user changes; Accept is what a user can pick of a value.</summary>
+public abstract class ValueElement<T> : Element
 {
     private readonly Action<T> _callback;
-    private readonly T _min;
-    private readonly T _max;
 
-    private protected NumberElement(string name, Color color, T value, T minValue, T maxValue, Action<T> callback)
-        : base(name, color)
+    private protected ValueElement(string name, Color color, T value, Action<T> callback) : base(name, color)
     {
         Value = value;
-        _min = minValue;
-        _max = maxValue;
         _callback = callback;
     }
 
@@ -60,9 +36,32 @@ public abstract class NumberElement<T> : Element where T : INumber<T>
 
     public void Change(T value)
     {
-        Value = T.Clamp(value, _min, _max);
+        Value = Accept(value);
         _callback?.Invoke(Value);
     }
+
+    private protected virtual T Accept(T value) => value;
+}
+
+public class BoolElement : ValueElement<bool>
+{
+    internal BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color, value, callback) { }
+}
+
+/// <summary>A number the user picks within min..max.</summary>
+public abstract class NumberElement<T> : ValueElement<T> where T : INumber<T>
+{
+    private readonly T _min;
+    private readonly T _max;
+
+    private protected NumberElement(string name, Color color, T value, T minValue, T maxValue, Action<T> callback)
+        : base(name, color, value, callback)
+    {
+        _min = minValue;
+        _max = maxValue;
+    }
+
+    private protected override T Accept(T value) => T.Clamp(value, _min, _max);
 }
 
 public class IntElement : NumberElement<int>
@@ -77,28 +76,19 @@ public class FloatElement : NumberElement<float>
         : base(name, color, value, minValue, maxValue, callback) { }
 }
 
-public class EnumElement : Element
+public class EnumElement : ValueElement<Enum>
 {
-    private readonly Action<Enum> _callback;
-
-    internal EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color)
-    {
-        Value = value;
-        _callback = callback;
-    }
-
-    public Enum Value { get; set; }
+    internal EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color, value, callback) { }
 
     /// <summary>A user can only pick one of the options of the element's enum.</summary>
-    public void Change(Enum value)
+    private protected override Enum Accept(Enum value)
     {
         if (value == null || value.GetType() != Value.GetType() || !Enum.IsDefined(value.GetType(), value))
         {
             throw new ArgumentException($"{value} isn't an option of {Name}.", nameof(value));
         }
 
-        Value = value;
-        _callback?.Invoke(value);
+        return value;
     }
 }
 

@@ -101,7 +101,7 @@ public struct Vector3
 
         Vector3 from = current / fromLength;
         Vector3 to = target / toLength;
-        double angle = Math.Acos(Math.Clamp((double)Dot(from, to), -1.0, 1.0));
+        double angle = Angle(from, to) * (Math.PI / 180.0);
         double turn = Math.Clamp((double)maxRadiansDelta, angle - Math.PI, angle);
 
         return Turn(from, to, turn) * Mathf.MoveTowards(fromLength, toLength, maxMagnitudeDelta);
@@ -120,7 +120,7 @@ public struct Vector3
 
         Vector3 from = a / fromLength;
         Vector3 to = b / toLength;
-        double angle = Math.Acos(Math.Clamp((double)Dot(from, to), -1.0, 1.0));
+        double angle = Angle(from, to) * (Math.PI / 180.0);
         return Turn(from, to, angle * t) * (fromLength + (toLength - fromLength) * t);
     }
 

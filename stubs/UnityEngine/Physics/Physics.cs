@@ -46,17 +46,8 @@ public static class Physics
     /// <summary>Every collider the ray enters within maxDistance; one it starts inside is not hit.</summary>
     public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, Il2CppStructArray<RaycastHit> results,
         float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-    {
-        int count = 0;
-        foreach (Collider collider in Collider.All)
-        {
-            if (count >= results.Length) break;
-            if (collider.Counts(layerMask, queryTriggerInteraction)
-                && RayHit(collider, collider.bounds, origin, direction, maxDistance, out RaycastHit hit))
-                results[count++] = hit;
-        }
-        return count;
-    }
+        => Fill(results, layerMask, queryTriggerInteraction,
+            (Collider collider, out RaycastHit hit) => RayHit(collider, collider.bounds, origin, direction, maxDistance, out hit));
 
     /// <summary>
     /// A sphere swept along the ray against each collider's bounds grown by the radius. A sweep that
@@ -66,26 +57,19 @@ public static class Physics
         Il2CppStructArray<RaycastHit> results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
     {
         Vector3 unit = direction.normalized;
-        int count = 0;
         if (unit.sqrMagnitude == 0f) return 0;
-        foreach (Collider collider in Collider.All)
+        return Fill(results, layerMask, queryTriggerInteraction, (Collider collider, out RaycastHit hit) =>
         {
-            if (count >= results.Length) break;
-            if (!collider.Counts(layerMask, queryTriggerInteraction)) continue;
+            hit = default;
             Bounds box = collider.bounds;
             Bounds grown = box;
             grown.Expand(2f * radius);
             float distance;
             if (grown.Contains(origin)) distance = 0f;
-            else if (!Enters(grown, origin, unit, out distance) || distance > maxDistance) continue;
-            results[count++] = new RaycastHit
-            {
-                collider = collider,
-                point = Nearest(box, origin + unit * distance),
-                distance = distance,
-            };
-        }
-        return count;
+            else if (!Enters(grown, origin, unit, out distance) || distance > maxDistance) return false;
+            hit = new RaycastHit { collider = collider, point = Nearest(box, origin + unit * distance), distance = distance };
+            return true;
+        });
     }
 
     /// <summary>
@@ -129,12 +113,19 @@ public static class Physics
 
     private static int Fill(Il2CppReferenceArray<Collider> results, int layerMask, QueryTriggerInteraction triggers,
         Func<Bounds, bool> touches)
+        => Fill(results, layerMask, triggers, (Collider collider, out Collider found) => touches((found = collider).bounds));
+
+    /// <summary>What a query finds on one collider, if it finds anything there.</summary>
+    private delegate bool Finder<T>(Collider collider, out T found);
+
+    /// <summary>Each collider the query sees, in turn, until the results are full: what is found on it.</summary>
+    private static int Fill<T>(Il2CppArrayBase<T> results, int layerMask, QueryTriggerInteraction triggers, Finder<T> find)
     {
         int count = 0;
         foreach (Collider collider in Collider.All)
         {
             if (count >= results.Length) break;
-            if (collider.Counts(layerMask, triggers) && touches(collider.bounds)) results[count++] = collider;
+            if (collider.Counts(layerMask, triggers) && find(collider, out T found)) results[count++] = found;
         }
         return count;
     }
