@@ -184,7 +184,7 @@ public sealed class GameHost
     public LineRenderer Beam(int side)
     {
         float From(LineRenderer line, int hand)
-            => Vector3.Distance(line.GetPosition(line.positionCount - 1), Hands[hand].palmPositionTransform.position);
+            => Vector3.Distance(line.GetPosition(0), Hands[hand].palmPositionTransform.position);
         return Every<LineRenderer>()
             .Where(l => l.name == "Gravity Gloves Beam Core" && l.enabled && l.gameObject.activeInHierarchy && l.positionCount > 1)
             .Where(l => From(l, side) < From(l, 1 - side))

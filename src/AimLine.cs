@@ -250,10 +250,10 @@ internal sealed class AimLine
     {
       // The wobble tapers to zero at both ends of the strip.
       float progress = i / (float)(Points - 1);
-      // progress runs 0..1 along the strip but t only covers the last _reach of the curve, so at
-      // reach 0.3 the points span t = 1 down to 0.7: the beam is anchored at the object end and
-      // grows back toward the hand.
-      float t = 1f - progress * _reach;
+      // progress runs 0..1 along the strip but t only covers the first _reach of the curve, so at
+      // reach 0.3 the points span t = 0 up to 0.3: the beam is anchored at the hand and grows out
+      // toward the object.
+      float t = progress * _reach;
       float u = 1f - t;
       // Quadratic Bezier with t = 0 at the hand and t = 1 at the source; control sits 45% of the
       // distance out along the bent pull direction.

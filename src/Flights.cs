@@ -317,10 +317,10 @@ internal static class Flights
 
         // A guided path moves with the player, so it carries the player's velocity too.
         target.SetVelocity(guided ? launch + handVelocity : launch, false);
-        target.SetFastCollision(true);
         // Any earlier flight of this target is dropped first, so each target has at most one entry
         // in Active.
         RemoveFlightOf(target);
+        target.SetFastCollision(true);
         // A fresh pull clears the wait, so Rest can record a new one when this flight ends.
         Resting.Remove(target);
         Active.Add(new Flight

@@ -1131,6 +1131,7 @@ namespace GravityGloves
                     Mod.Log.Error($"Couldn't drop {item.Target.Name} out of the {SideOf(wrist)} pocket: {ex}");
                 }
             }
+            else BackIntoLevel(item);
             DestroyVisuals(item);
             pocket.Item = null;
         }
@@ -1161,6 +1162,7 @@ namespace GravityGloves
 
         private static void Forget(Pocket pocket, int wrist, string why)
         {
+            BackIntoLevel(pocket.Item);
             DestroyVisuals(pocket.Item);
             pocket.Item = null;
         }
@@ -2156,7 +2158,7 @@ namespace GravityGloves
             public ObjectModel Model;
             public GameObject Ghost;
             public Material GhostMaterial;
-            public Quaternion LyingFlat;
+            public Quaternion LyingFlat = Quaternion.identity;
             public Placement Placement;
             public float MoveStart;
             public float MoveDuration;

@@ -34,7 +34,7 @@ public class GloveTests
         Assert.True(Played("Gravity Gloves Select"));
         var tap = game.Host.Controllers[1].haptor.LastPulse.Value;
         Assert.Equal((0.015f, 150f), (tap.duration, tap.frequency));
-        Assert.InRange(Vector3.Distance(game.Host.Beam(1).GetPosition(0), new Vector3(0f, 1.2f, 3f)), 0f, 0.3f);
+        Assert.InRange(Vector3.Distance(game.Host.Beam(1).GetPosition(0), game.Host.Hands[1].palmPositionTransform.position), 0f, 0.01f);
     }
 
     [Theory]

@@ -22,7 +22,7 @@ public class LookTests
         Assert.Equal((0.55, 0.8, 1.0), (Math.Round(glow.r, 2), Math.Round(glow.g, 2), Math.Round(glow.b, 2)));
         Assert.InRange(glow.a, 0.24f, 0.3f);
         LineRenderer beam = game.Host.Beam(1);
-        Assert.InRange(Vector3.Distance(beam.GetPosition(beam.positionCount - 1), game.Host.Hands[1].palmPositionTransform.position), 0f, 0.01f);
+        Assert.InRange(Vector3.Distance(beam.GetPosition(beam.positionCount - 1), new Vector3(0f, 1.2f, 3f)), 0f, 0.2f);
         Assert.True(beam.colorGradient.colorKeys[0].color.b > beam.colorGradient.colorKeys[0].color.r);
         Assert.True(Shows("Gravity Gloves Sparks"));
         Assert.True(Shows("Gravity Gloves Cone"));

@@ -61,6 +61,16 @@ public class PocketTests
     }
 
     [Fact]
+    public void ItemTheGameBringsOutOfAPocketGoesBackIntoItsLevel()
+    {
+        using var game = new Game("prop box 0.5 1 0.5 size=0.1");
+        game.Do(Store("box"));
+        GameHost.Find("box").gameObject.SetActive(true);
+        game.Do("wait 0.1", "level", "wait 0.1");
+        Assert.Throws<ArgumentException>(() => GameHost.Find("box"));
+    }
+
+    [Fact]
     public void ItemThatDidNotSurviveTheLevelIsSpawnedAgainFromItsCrateIntoThePocket()
     {
         using var game = new Game("set Keep between levels = false", "prop box 0.5 1 0.5 size=0.1 barcode=Test.Respawned");
