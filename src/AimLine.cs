@@ -144,7 +144,7 @@ internal sealed class AimLine
     float distance = Vector3.Distance(hand, _source);
     float now = Time.unscaledTime;
     float peak = 1f + 0.6f * _flash;
-    float scale = 1f + SqueezeSmoothing * distance;
+    float scale = 1f + 0.05f * distance;
     float thickness = Settings.LineThickness.Value / 100f;
     float maxLight = Settings.LineOpacity.Value / 100f;
     // At full grip response an open hand (squeeze 0) leaves zero alpha; at response 0 the squeeze
@@ -160,12 +160,12 @@ internal sealed class AimLine
     {
       DrawBeam(hand, aim, distance, eye, now);
       _glow.widthMultiplier = (_locked ? 0.09f : 0.06f) * scale * peak * thickness;
-      _core.widthMultiplier = (_locked ? 0.022f : 0.014f) * scale * (1f + FlashTime * _flash) * thickness;
+      _core.widthMultiplier = (_locked ? 0.022f : 0.014f) * scale * (1f + 0.3f * _flash) * thickness;
       _glow.numCapVertices = caps;
       _core.numCapVertices = caps;
       SetColors(_glow, _glowColors,
         Palette.Apply(new Color(1f, 0.5f, 0.1f,
-          Mathf.Clamp01((_locked ? 0.55f : FlashTime) * _visibility * peak * maxLight) * gripResponse)),
+          Mathf.Clamp01((_locked ? 0.55f : 0.3f) * _visibility * peak * maxLight) * gripResponse)),
         startShare);
       SetColors(_core, _coreColors,
         Palette.Apply(new Color(1f, 0.85f, 0.6f,
@@ -184,14 +184,14 @@ internal sealed class AimLine
     if (flare > 0f)
     {
       // A locked flare pulses.
-      float resonance = _locked ? 1f + Mathf.Sin(now * 14f) * 0.12f : 1f;
+      float pulse = _locked ? 1f + Mathf.Sin(now * 14f) * 0.12f : 1f;
 
       // Set just off the object, toward the hand.
-      Vector3 datum = distance > 0.01f ? (hand - _source) / distance : Vector3.zero;
+      Vector3 towardHand = distance > 0.01f ? (hand - _source) / distance : Vector3.zero;
       // Sized and faded independently of _reach, so the flare shows even while the beam has no
       // length.
-      DrawFlare(_flare, _source + datum * 0.01f,
-        (_locked ? 0.18f : FadeInTime) * scale * peak * resonance * flare * (0.8f + 0.2f * gripResponse),
+      DrawFlare(_flare, _source + towardHand * 0.01f,
+        (_locked ? 0.18f : 0.12f) * scale * peak * pulse * flare * (0.8f + 0.2f * gripResponse),
         Mathf.Clamp01((_locked ? 0.8f : 0.5f) * _visibility * maxLight) * gripResponse, eye);
     }
     else
@@ -228,14 +228,14 @@ internal sealed class AimLine
   {
     // With hand and source together there is no direction to the object, so the aim is used in its
     // place.
-    Vector3 datum = distance > 0.0001f ? (_source - hand) / distance : aim;
+    Vector3 towardSource = distance > 0.0001f ? (_source - hand) / distance : aim;
     float maxAngle = Settings.LineStiffness.Value / 100f * MaxStiffAngle;
-    float error = Vector3.Angle(datum, aim);
+    float error = Vector3.Angle(towardSource, aim);
     // Only the excess over maxAngle is rotated away, so the beam leaves the hand at most maxAngle
     // off the aim; at stiffness 0 it always follows the aim.
     Vector3 pull = error > maxAngle
-      ? Vector3.RotateTowards(datum, aim, (error - maxAngle) * Mathf.Deg2Rad, 0f)
-      : datum;
+      ? Vector3.RotateTowards(towardSource, aim, (error - maxAngle) * Mathf.Deg2Rad, 0f)
+      : towardSource;
     Vector3 control = hand + pull * (distance * 0.45f);
     // The wobble is pushed sideways across the view: perpendicular both to the beam and to the
     // line from the eye to its middle.
@@ -245,7 +245,7 @@ internal sealed class AimLine
     normal = normal.sqrMagnitude > 1e-8f ? normal.normalized : Vector3.up;
 
     // A locked beam wobbles less.
-    float motion = (_locked ? 0.0015f : 0.004f) + distance * (_locked ? 0.0003f : 0.0008f);
+    float wobble = (_locked ? 0.0015f : 0.004f) + distance * (_locked ? 0.0003f : 0.0008f);
     for (int i = 0; i < Points; i++)
     {
       // The wobble tapers to zero at both ends of the strip.
@@ -260,7 +260,7 @@ internal sealed class AimLine
       Vector3 point = u * u * hand + 2f * u * t * control + t * t * _source;
       float ripple = 0.6f * Mathf.Sin(2f * Mathf.PI * (2.5f * t + 1.1f * time))
         + 0.4f * Mathf.Sin(2f * Mathf.PI * (4.3f * t - 0.7f * time));
-      _points[i] = point + normal * (motion * Mathf.Sin(Mathf.PI * progress) * ripple);
+      _points[i] = point + normal * (wobble * Mathf.Sin(Mathf.PI * progress) * ripple);
     }
 
     _glow.SetPositions(_points);
@@ -274,7 +274,7 @@ internal sealed class AimLine
     }
   }
 
-  void DrawLight(float scale, float flash, float thickness, float gripResponse, int caps, float startShare)
+  void DrawLight(float scale, float peak, float thickness, float gripResponse, int caps, float startShare)
   {
     float maxLight = Settings.LineGlow.Value / 100f;
     if (_light == null || _hot == null || maxLight <= 0f)
@@ -283,17 +283,17 @@ internal sealed class AimLine
       return;
     }
 
-    _light.widthMultiplier = (_locked ? 0.035f : 0.025f) * scale * flash * thickness;
-    _hot.widthMultiplier = (_locked ? 0.012f : 0.008f) * scale * (1f + FlashTime * _flash) * thickness;
+    _light.widthMultiplier = (_locked ? 0.035f : 0.025f) * scale * peak * thickness;
+    _hot.widthMultiplier = (_locked ? 0.012f : 0.008f) * scale * (1f + 0.3f * _flash) * thickness;
     _light.numCapVertices = caps;
     _hot.numCapVertices = caps;
     SetColors(_light, _lightColors,
       Palette.Apply(new Color(1f, 0.5f, 0.1f,
-        Mathf.Clamp01((_locked ? 0.35f : StartFade) * _visibility * flash * maxLight) * gripResponse)),
+        Mathf.Clamp01((_locked ? 0.35f : 0.2f) * _visibility * peak * maxLight) * gripResponse)),
       startShare);
     SetColors(_hot, _hotColors,
       Palette.Apply(new Color(1f, 0.75f, 0.45f,
-        Mathf.Clamp01((_locked ? 0.5f : FlashTime) * _visibility * flash * maxLight) * gripResponse)),
+        Mathf.Clamp01((_locked ? 0.5f : 0.3f) * _visibility * peak * maxLight) * gripResponse)),
       startShare);
     SetLightEnabled(true);
   }
@@ -343,19 +343,19 @@ internal sealed class AimLine
       return;
     }
 
-    Color spark = Palette.Apply(new Color(1f, 0.85f, 0.6f, 0.9f));
+    Color sparkColor = Palette.Apply(new Color(1f, 0.85f, 0.6f, 0.9f));
     while (_sparkDebt >= 1f)
     {
       _sparkDebt -= 1f;
       // Position in segments along the strip: 0..0.8 of the 31 segments, so up to 24.8.
-      float hand = Sparks.RandomValue() * 0.8f * (Points - 1);
+      float along = Sparks.RandomValue() * 0.8f * (Points - 1);
       // Clamped so cell + 1 stays a valid point index.
-      int cell = Mathf.Min((int) hand, Points - 2);
+      int cell = Mathf.Min((int) along, Points - 2);
       Vector3 from = _points[cell];
       Vector3 to = _points[cell + 1];
       Vector3 segment = to - from;
       Vector3 direction = segment.sqrMagnitude > 1e-10f ? segment.normalized : Vector3.zero;
-      Sparks.EmitAlongLine(Vector3.Lerp(from, to, hand - cell), direction, spark);
+      Sparks.EmitAlongLine(Vector3.Lerp(from, to, along - cell), direction, sparkColor);
     }
   }
 
@@ -393,7 +393,7 @@ internal sealed class AimLine
     colors.AlphaKeys[0] = new GradientAlphaKey(alpha * startShare, 0f);
     // Alpha rises from the start share to 85% by 15% of the length, then fades to zero at the
     // object end.
-    colors.AlphaKeys[1] = new GradientAlphaKey(alpha * 0.85f, 0.15f);
+    colors.AlphaKeys[1] = new GradientAlphaKey(alpha * 0.85f, FadeInEnd);
     colors.AlphaKeys[2] = new GradientAlphaKey(0f, 1f);
     colors.Gradient.SetKeys(colors.ColorKeys, colors.AlphaKeys);
     line.colorGradient = colors.Gradient;
