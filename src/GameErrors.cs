@@ -54,7 +54,7 @@ internal static class GameErrors
             if (type != LogType.Exception && type != LogType.Error) return;
             // The key is the first message line plus the top frames, so the same error raised from
             // different places is counted apart.
-            string line = FirstLine(message) + " at " + TopFrame(stackTrace);
+            string line = FirstLine(message) + " at " + TopFrames(stackTrace);
             Counts.TryGetValue(line, out int count);
             Counts[line] = count + 1;
             if (count == 0)
@@ -74,7 +74,7 @@ internal static class GameErrors
     }
 
     /// <summary>The top few frames of the stack: what called what until the game said something was wrong.</summary>
-    private static string TopFrame(string stackTrace)
+    private static string TopFrames(string stackTrace)
     {
         if (string.IsNullOrEmpty(stackTrace)) return "(no stack)";
         List<string> frames = new();

@@ -6,15 +6,6 @@ using Il2CppSLZ.Marrow.Utilities;
 using Il2CppSLZ.Marrow.Warehouse;
 using System;
 using UnityEngine;
-using Action = System.Action;
-using Delegate = System.Delegate;
-using Enum = System.Enum;
-using Exception = System.Exception;
-using IDisposable = System.IDisposable;
-using IntPtr = System.IntPtr;
-using MulticastDelegate = System.MulticastDelegate;
-using ObsoleteAttribute = System.ObsoleteAttribute;
-using Type = System.Type;
 using Vector3 = UnityEngine.Vector3;
 
 namespace GravityGloves;

@@ -1,7 +1,7 @@
 using MelonLoader;
 using UnityEngine;
 using BoneLib;
-using HandOpenRaw = Il2CppSLZ.Marrow.Hand;
+using Hand = Il2CppSLZ.Marrow.Hand;
 
 // How MelonLoader finds the mod, and the game it is for.
 [assembly: MelonInfo(typeof(GravityGloves.Mod), "Gravity Gloves", "1.0.0", "Unknown")]
@@ -99,7 +99,7 @@ namespace GravityGloves
             catch (System.Exception e) { PassThrough.Clear(); LogError(e); }
         }
 
-        internal static bool BlocksForcePull(HandOpenRaw hand)
+        internal static bool BlocksForcePull(Hand hand)
         {
             // True if any pocket or either glove claims the hand; pockets are checked first.
             if (WristPockets.Blocks(hand)) return true;

@@ -11,9 +11,6 @@ namespace GravityGloves;
 internal static class PassThrough
 {
     private const float ClearTime = 0.1f;
-    /// <summary>
-    /// Unused in the code shown here.
-    /// </summary>
     private const int NamedParts = 4;
 
     private sealed class Passing
