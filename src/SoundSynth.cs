@@ -19,9 +19,9 @@ internal static class SoundSynth
         // A low thud with a touch of clatter
         var noise = new Noise(seed: 11);
 
-        float click     = 0;
-        float phase     = 0;
-        float clicky    = LowPass(2500);
+        float click          = 0;
+        float phase          = 0;
+        float clickSmoothing = LowPass(2500);
 
         return Generate(300, t =>
         {
@@ -29,7 +29,7 @@ internal static class SoundSynth
             // the glide has no jumps.
             phase += 2 * Pi * (55 + 45 * Decay(t, 30)) / SampleRate;
             // Low-passing white noise at 2500 Hz softens it into a clatter rather than a hiss.
-            click += clicky * (noise.Next() - click);
+            click += clickSmoothing * (noise.Next() - click);
 
             return
                 0.85f * MathF.Sin(phase) * Rise(t, 0.003f) * Decay(t, 14) +
@@ -67,41 +67,41 @@ internal static class SoundSynth
         var padded = new float[loop + fade];
         var noise  = new Noise(seed);
 
-        float highState = LowPass(highCut);
-        float lowState  = LowPass(lowCut);
+        float highSmoothing = LowPass(highCut);
+        float lowSmoothing  = LowPass(lowCut);
 
-        float a = 0, b = 0, c = 0, soFar = 0;
+        float a = 0, b = 0, c = 0, peak = 0;
 
         for (int i = 0; i < padded.Length; i++)
         {
             // Two passes of the high cut give a steeper roll-off; subtracting the low-passed copy
             // leaves the band between the cuts.
-            a += highState * (noise.Next() - a);
-            b += highState * (a - b);
-            c += lowState * (b - c);
+            a += highSmoothing * (noise.Next() - a);
+            b += highSmoothing * (a - b);
+            c += lowSmoothing * (b - c);
 
             padded[i] = b - c;
-            soFar = Math.Max(soFar, Math.Abs(padded[i]));
+            peak = Math.Max(peak, Math.Abs(padded[i]));
         }
 
         var data = new float[loop];
         // Normalises the loudest sample to 0.7, or gives silence if the noise came out flat.
-        float scale = soFar > 0 ? 0.7f / soFar : 0;
+        float scale = peak > 0 ? 0.7f / peak : 0;
 
         for (int i = 0; i < loop; i++)
         {
-            float power = padded[i];
+            float sample = padded[i];
 
             if (i < fade)
             {
                 float fromStart = (float)i / fade;
                 // Square-root gains make an equal-power crossfade, so the loudness doesn't dip
                 // across the seam.
-                power = padded[i] * MathF.Sqrt(fromStart)
+                sample = padded[i] * MathF.Sqrt(fromStart)
                       + padded[loop + i] * MathF.Sqrt(1 - fromStart);
             }
 
-            data[i] = power * scale;
+            data[i] = sample * scale;
         }
 
         return data;
