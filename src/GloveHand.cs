@@ -129,7 +129,7 @@ internal sealed class GloveHand
         _gripHeld = gripHeld;
         float input = InputValue(grip, trigger);
         bool inputHeld = IsHeld(input, IsInputHeld);
-        bool inputPressedAgain = inputHeld && !IsInputHeld;  // true exactly on the press edge
+        bool inputPressedNow = inputHeld && !IsInputHeld;  // true exactly on the press edge
         IsInputHeld = inputHeld;
         // Once the button is let go, a new press is allowed to lock again.
         if (!inputHeld) _waitForRelease = false;
@@ -191,7 +191,7 @@ internal sealed class GloveHand
             }
             // A lock needs a fresh press edge, the button let go since the last launch or drop,
             // and the cooldown over.
-            if (inputPressedAgain && _target != null && !_waitForRelease && now >= _cooldownUntil)
+            if (inputPressedNow && _target != null && !_waitForRelease && now >= _cooldownUntil)
             {
                 _locked = true;
                 _humRelease = HumRelease;
@@ -224,7 +224,7 @@ internal sealed class GloveHand
         float humVolume = _locked ? Settings.LockHum.Value / 100f * Sounds.Volume * _hum.RecordingVolume : 0f;
         // Even at no squeeze the hum plays at the 0.12 floor; a full squeeze takes it to 0.52 of
         // the volume and a pitch of 1.15.
-        _hum.Update(palm, humVolume * (HumRelease + 0.4f * squeeze), 0.9f + 0.25f * squeeze, _humRelease);
+        _hum.Update(palm, humVolume * (0.12f + 0.4f * squeeze), 0.9f + 0.25f * squeeze, _humRelease);
         if (_locked) Feedback.Buzz(Index, controller, squeeze);
     }
 
@@ -242,7 +242,7 @@ internal sealed class GloveHand
         if (!_line.IsShowing) _lineTarget = null;   // it retracted all the way in
 
         bool confirmed = true;
-        float downDrift = 1f;
+        float fade = 1f;
         if (_target != null)
         {
             // The target and the rest of its load glow together.
@@ -251,8 +251,8 @@ internal sealed class GloveHand
             _glowing.AddRange(_batch);
             confirmed = _locked;
         }
-        else downDrift = Flights.AirborneGlowFrom(this, _glowing);
-        if (Settings.Glow.Value && _glowing.Count > 0) ObjectGlow.Show(Index, _glowing, confirmed, downDrift);
+        else fade = Flights.AirborneGlowFrom(this, _glowing);
+        if (Settings.Glow.Value && _glowing.Count > 0) ObjectGlow.Show(Index, _glowing, confirmed, fade);
         else ObjectGlow.Hide(Index);
     }
 
@@ -388,7 +388,7 @@ internal sealed class GloveHand
         _launched.Clear();
         _launched.Add(target);
         // The batch is tracked for as long as its slowest flight, counted from the target's.
-        float grown = targetFlightTime;
+        float longestFlightTime = targetFlightTime;
         foreach (Target member in _batch)
         {
             // Members that became unusable since the last search are skipped and don't take a
@@ -396,16 +396,16 @@ internal sealed class GloveHand
             if (!member.IsAlive || !member.IsActive || member.IsKinematic || !Flights.CanPull(member)) continue;
             // Each step is 2.4 radians, about 137 degrees, so the offsets spread around the line
             // rather than lining up.
-            float ring = _launched.Count * 2.4f;
-            Vector3 offset = (fan * Mathf.Cos(ring) + Vector3.up * Mathf.Sin(ring))
+            float angle = _launched.Count * 2.4f;
+            Vector3 offset = (fan * Mathf.Cos(angle) + Vector3.up * Mathf.Sin(angle))
                              * (BatchSpread * BodyScale.Value);
             // The stagger grows with the count, so the first extra goes 0.05 s after the target
             // and the next 0.10 s.
             LaunchResult result = Flights.Launch(member, this, hand, palm, offset, BatchStagger * _launched.Count, false);
-            grown = Mathf.Max(grown, result.FlightTime);
+            longestFlightTime = Mathf.Max(longestFlightTime, result.FlightTime);
             _launched.Add(member);
         }
-        if (_launched.Count > 1) AmmoBatch.Track(_launched, grown);
+        if (_launched.Count > 1) AmmoBatch.Track(_launched, longestFlightTime);
         // The target itself is not counted.
         return _launched.Count - 1;
     }

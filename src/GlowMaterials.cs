@@ -98,11 +98,11 @@ namespace GravityGloves
 
             // Particle tints are set as a vector so the linear-space conversion and the halving
             // are applied here, not by SetColor.
-            if (shader == "Legacy Shaders/Particles/Alpha Blended")
+            if (shader == LineFactory.LegacyParticleShader)
             {
                 // This shader reads `_TintColor` at twice its value, so each part is halved.
                 Color linear = QualitySettings.activeColorSpace == ColorSpace.Linear ? color.linear : color;
-                material.SetVector("_TintColor", new Vector4(
+                material.SetVector(LineFactory.TintColor, new Vector4(
                     linear.r * 0.5f, linear.g * 0.5f, linear.b * 0.5f, color.a * 0.5f));
                 return;
             }

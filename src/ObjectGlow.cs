@@ -195,22 +195,22 @@ namespace GravityGloves
                 }
             }
 
-            int visible = 0;
+            int skinnedShells = 0;
             foreach (Shell shell in shells)
             {
                 // Counts skinned shells for the log line only.
-                if (shell.Source.TryCast<SkinnedMeshRenderer>() != null) visible++;
+                if (shell.Source.TryCast<SkinnedMeshRenderer>() != null) skinnedShells++;
             }
 
             // Logs only when something is worth reporting: a skip, nothing found, or skinned
             // copies.
-            if (skipped.Count > 0 || shells.Count == 0 || visible > 0)
+            if (skipped.Count > 0 || shells.Count == 0 || skinnedShells > 0)
             {
-                string apart = shells.Count > 0
-                    ? $"glows {shells.Count} meshes" + (visible > 0 ? $" ({visible} skinned)" : "")
+                string summary = shells.Count > 0
+                    ? $"glows {shells.Count} meshes" + (skinnedShells > 0 ? $" ({skinnedShells} skinned)" : "")
                     : $"found nothing to glow: {meshRendererCount} meshes, {skinnedCount} skinned meshes";
-                if (allLastResort && shells.Count > 0) apart = $"found nothing solid to glow, so glows {shells.Count} meshes" + (visible > 0 ? $" ({visible} skinned)" : "");
-                LogOnce(target, apart, skipped);
+                if (allLastResort && shells.Count > 0) summary = $"found nothing solid to glow, so glows {shells.Count} meshes" + (skinnedShells > 0 ? $" ({skinnedShells} skinned)" : "");
+                LogOnce(target, summary, skipped);
             }
             return shells;
         }

@@ -44,7 +44,7 @@ internal sealed class ObjectModel
         // and keep the object's layout.
         var toReference = Frame.Of(reference).Inverse();
 
-        foreach (var (renderer, mesh, whenTouching) in VisibleMeshes(target, roots))
+        foreach (var (renderer, mesh, seeThrough) in VisibleMeshes(target, roots))
         {
             // Checked before adding, so a capture never holds more than MaxParts parts even when
             // copying fails for some.
@@ -54,7 +54,7 @@ internal sealed class ObjectModel
             // the whole model.
             try
             {
-                model.Add(renderer, mesh, toReference, whenTouching);
+                model.Add(renderer, mesh, toReference, seeThrough);
             }
             catch (Exception e)
             {
@@ -85,11 +85,11 @@ internal sealed class ObjectModel
         var meshes = VisibleMeshes(target, roots);
         // When every visible mesh is a see-through part, they are all kept, so an object made only
         // of such parts still measures as more than zero.
-        var keepUnlooked = !meshes.Exists(m => !m.whenTouching);
+        var allSeeThrough = !meshes.Exists(m => !m.seeThrough);
 
-        foreach (var (renderer, mesh, whenTouching) in meshes)
+        foreach (var (renderer, mesh, seeThrough) in meshes)
         {
-            if (!keepUnlooked && whenTouching) continue;
+            if (!allSeeThrough && seeThrough) continue;
 
             var frame = renderer.transform;
             var there = BoxIn(mesh.bounds,
@@ -176,43 +176,41 @@ internal sealed class ObjectModel
     }
 
     /// <summary>
-    /// The visible meshes of an object, each flagged when it is kept only as a see-through part
-    /// outside the object's bounds.
+    /// The visible meshes of an object, each flagged when it is kept only as a see-through part.
     /// </summary>
-    private static List<(Renderer renderer, Mesh mesh, bool whenTouching)> VisibleMeshes(
+    private static List<(Renderer renderer, Mesh mesh, bool seeThrough)> VisibleMeshes(
         Target target, IReadOnlyList<GameObject> roots)
     {
         var result = new List<(Renderer, Mesh, bool)>();
-        var measured = target.TryGetBounds(out var reference);
-        var detail = LesserLodRenderers(roots);
+        var hasBounds = target.TryGetBounds(out var objectBounds);
+        var lesserLod = LesserLodRenderers(roots);
         var renderers = new List<Renderer>();
         foreach (var root in roots)
         {
             if (root == null) continue;
-            foreach (var mesh in root.GetComponentsInChildren<MeshRenderer>())
-                renderers.Add(mesh);
-            foreach (var mesh in root.GetComponentsInChildren<SkinnedMeshRenderer>())
-                renderers.Add(mesh);
+            foreach (var meshRenderer in root.GetComponentsInChildren<MeshRenderer>())
+                renderers.Add(meshRenderer);
+            foreach (var skinned in root.GetComponentsInChildren<SkinnedMeshRenderer>())
+                renderers.Add(skinned);
         }
 
         foreach (var renderer in renderers)
         {
             if (renderer == null || !renderer.enabled) continue;
-            if (renderer.gameObject.name == "Gravity Gloves Glow") continue;
+            if (renderer.gameObject.name == ObjectGlow.ShellName) continue;
             // Renderers drawn only by a lower LOD level would stack a second copy over the leading
             // one.
-            if (detail.Contains(renderer.Pointer)) continue;
+            if (lesserLod.Contains(renderer.Pointer)) continue;
 
             var mesh = ObjectGlow.MeshOf(renderer);
             if (mesh == null) continue;
 
-            var reason = ObjectGlow.SkipReason(renderer, measured, reference,
-                out var wasOutOfBounds);
-            // A skip reason other than "see-through", or a see-through part inside the bounds,
-            // drops the mesh entirely.
-            var whenTouching = reason != null && wasOutOfBounds && reason == "see-through";
-            if (reason == null || whenTouching)
-                result.Add((renderer, mesh, whenTouching));
+            var reason = ObjectGlow.SkipReason(renderer, hasBounds, objectBounds,
+                out var lastResortOnly);
+            // A skip reason other than "see-through" drops the mesh entirely.
+            var seeThrough = reason != null && lastResortOnly && reason == "see-through";
+            if (reason == null || seeThrough)
+                result.Add((renderer, mesh, seeThrough));
         }
 
         return result;
@@ -225,10 +223,10 @@ internal sealed class ObjectModel
         UnityEngine.Object.DontDestroyOnLoad(root);
 
         // With a single material, see-through parts are left out whenever a solid part is there to draw.
-        var undressEverywhere = false;
+        var hasSolidPart = false;
         foreach (var part in _parts)
         {
-            undressEverywhere |= !part.SeeThrough;
+            hasSolidPart |= !part.SeeThrough;
         }
 
         var rootTransform = root.transform;
@@ -236,7 +234,7 @@ internal sealed class ObjectModel
         {
             // Only with a shared recolour material; with the object's own materials, see-through
             // parts keep their own look and are drawn too.
-            if (material != null && part.SeeThrough && undressEverywhere)
+            if (material != null && part.SeeThrough && hasSolidPart)
                 continue;
 
             var piece = new GameObject(name) { layer = part.Layer };
@@ -345,15 +343,15 @@ internal sealed class ObjectModel
         var any = false;
 
         // See-through parts only count when there is no solid part at all.
-        var undressEverywhere = false;
+        var hasSolidPart = false;
         foreach (var part in _parts)
         {
-            undressEverywhere |= !part.SeeThrough;
+            hasSolidPart |= !part.SeeThrough;
         }
 
         foreach (var part in _parts)
         {
-            if (undressEverywhere && part.SeeThrough) continue;
+            if (hasSolidPart && part.SeeThrough) continue;
 
             // A part far larger than the object would stretch the bounds out to wherever it reaches.
             var there = BoxIn(part.Mesh.bounds,
@@ -371,7 +369,7 @@ internal sealed class ObjectModel
     /// <summary>Renderers that only a lower level of an LOD group draws.</summary>
     private static HashSet<nint> LesserLodRenderers(IReadOnlyList<GameObject> roots)
     {
-        var detail = new HashSet<nint>();
+        var lesserLod = new HashSet<nint>();
         var leading = new HashSet<nint>();
         foreach (var root in roots)
         {
@@ -386,15 +384,15 @@ internal sealed class ObjectModel
                     foreach (var renderer in members)
                     {
                         if (renderer == null) continue;
-                        (i == 0 ? leading : detail).Add(renderer.Pointer);
+                        (i == 0 ? leading : lesserLod).Add(renderer.Pointer);
                     }
                 }
             }
         }
 
         // A renderer named at level 0 belongs to the leading level, even where a lower level names it too.
-        detail.ExceptWith(leading);
-        return detail;
+        lesserLod.ExceptWith(leading);
+        return lesserLod;
     }
 
     private sealed class Part
