@@ -280,8 +280,8 @@ internal static class Flights
     /// <summary>Sends the object along an arc to the hand.</summary>
     public static LaunchResult Launch(Target target, GloveHand glove, Hand hand, Vector3 palm, Vector3 arrivalOffset = default, float extraTime = 0, bool main = true)
     {
-        var hold = HoldPose.TryCreate(target, hand, out var couldnt);
-        var fit = hold != null ? "fitted to hand" : $"couldn't fit to hand: {couldnt}";
+        var hold = HoldPose.TryCreate(target, hand, out var problem);
+        var fit = hold != null ? "fitted to hand" : $"couldn't fit to hand: {problem}";
         if (hold == null && Settings.FollowHand.Value > 0) fit += $", follows hand {Settings.FollowHand.Value}%";
 
         // The object flies from its centre of mass.
@@ -289,8 +289,8 @@ internal static class Flights
         var heldCenter = hold != null ? hold.HeldCenter(hand.transform) : palm + arrivalOffset;
 
         var distance = Vector3.Distance(start, heldCenter);
-        var mass = Heaviness.Of(target.Mass);
-        var timeScale = Heaviness.TimeScale(mass);
+        var heaviness = Heaviness.Of(target.Mass);
+        var timeScale = Heaviness.TimeScale(heaviness);
         // Flight time grows with distance divided by body scale and is then stretched by
         // heaviness. For example, a base of 0.5 s plus 200 ms per metre over 3 m at scale 1 gives
         // 1.1 s, before the time scale and extraTime are applied.
@@ -306,8 +306,8 @@ internal static class Flights
         // Dividing by the square of the time scale keeps the arc's peak height steady when a heavy
         // object flies longer. Path gravity scaled by arc, over a time stretched by k, lifts the
         // peak by k squared.
-        var arc = Settings.ArcHeight.Value * Heaviness.ArcScale(mass) / (timeScale * timeScale);
-        var arcNote = (string?)null;
+        var arc = Settings.ArcHeight.Value * Heaviness.ArcScale(heaviness) / (timeScale * timeScale);
+        string? arcNote = null;
         if (Settings.AvoidObstacles.Value) arc = ClearArc(target, start, destination, gravity, arc, time, out arcNote);
         // The path's curvature is gravity scaled by the arc, so an arc of 0 plans a straight line
         // and an arc of 1 plans plain gravity.
@@ -347,11 +347,11 @@ internal static class Flights
         });
         if (main) FlightSounds.Start(target);
 
-        var weight = "";
-        // Objects of 5 g or less are left out of the weight note.
-        if (mass > 0.005f) weight = $", weight {target.Mass:0} kg: {timeScale:0.00}x the time, arc {Heaviness.ArcScale(mass):0%} as high";
-        if (arcNote != null) weight += ", " + arcNote;
-        return new LaunchResult(distance, time, launch.magnitude, fit, weight);
+        var notes = "";
+        // Objects with next to no heaviness are left out of the weight note.
+        if (heaviness > 0.005f) notes = $", weight {target.Mass:0} kg: {timeScale:0.00}x the time, arc {Heaviness.ArcScale(heaviness):0%} as high";
+        if (arcNote != null) notes += ", " + arcNote;
+        return new LaunchResult(distance, time, launch.magnitude, fit, notes);
     }
 
     /// <summary>Whether the target is being pulled right now.</summary>
@@ -369,9 +369,9 @@ internal static class Flights
                 && Time.time >= flying.LetGoAt + Settings.PullAgainAfter.Value;
         }
 
-        if (!Resting.TryGetValue(target, out var stopped)) return true;
+        if (!Resting.TryGetValue(target, out var readyAt)) return true;
         // Once the wait has run out, the entry is dropped here rather than left for Rest to sweep.
-        if (Time.time < stopped) return false;
+        if (Time.time < readyAt) return false;
         Resting.Remove(target);
         return true;
     }
@@ -532,11 +532,11 @@ internal static class Flights
 
         // A guided flight runs slower than its clock by up to the slow-down, so its time is stretched
         // by that before the flight is given up on.
-        var native = flight.Guided ? flight.Duration / Mathf.Max(1 - SlowdownAmount, 0.1f) : flight.Duration;
+        var stretchedDuration = flight.Guided ? flight.Duration / Mathf.Max(1 - SlowdownAmount, 0.1f) : flight.Duration;
         // The FloatEnd check keeps a flight whose float just ended alive for the grace period so
         // it can still be caught. FloatEnd is 0 when there was no float, which leaves that check
         // always true.
-        if (!InFloat(flight) && elapsed > native + GracePeriod && Time.time > flight.FloatEnd + GracePeriod) return false;
+        if (!InFloat(flight) && elapsed > stretchedDuration + GracePeriod && Time.time > flight.FloatEnd + GracePeriod) return false;
 
         var wrist = hand.transform;
         var heldCenter = flight.Hold != null
@@ -545,7 +545,7 @@ internal static class Flights
         var center = target.CenterOfMass;
         flight.LastCenter = center;
 
-        var reach = Vector3.Distance(heldCenter, center);
+        var distance = Vector3.Distance(heldCenter, center);
         // The reach tick is checked before the float so it can fire in any phase.
         if (!flight.ReachTicked) CheckInReach(flight, hand, center);
 
@@ -569,12 +569,12 @@ internal static class Flights
             // LetGoAt is set only the first time, so the pull-again wait counts from when steering
             // stopped.
             if (flight.LetGoAt < 0) flight.LetGoAt = Time.time;
-            if (!flight.EndLogged) NoteArrival(flight, hand, reach);
+            if (!flight.EndLogged) NoteArrival(flight, hand, distance);
             return true;
         }
 
         var velocity = Vector3.zero;
-        var steered = flight.Guided && TryGuide(flight, heldCenter, center, reach, out velocity);
+        var steered = flight.Guided && TryGuide(flight, heldCenter, center, distance, out velocity);
         var turning = TryTurn(flight, wrist, elapsed, out var turnRate);
         if (steered || turning)
             target.SetMotion(steered ? velocity : target.Velocity, turning ? turnRate : (Vector3?)null);
@@ -626,9 +626,9 @@ internal static class Flights
             flight.TrackedEnd += (wanted - flight.TrackedEnd) * (1 - Mathf.Exp(-dt / smoothing));
         }
 
-        var now = PathPointWithTracking(flight, flight.PathTime);
+        var onPath = PathPointWithTracking(flight, flight.PathTime);
         var ahead = PathPointWithTracking(flight, next);
-        var offPath = now - center;
+        var offPath = onPath - center;
         if (offPath.magnitude > MaxPathError)
         {
             flight.Released = true;
@@ -639,7 +639,7 @@ internal static class Flights
         flight.PathTime = next;
         // The velocity is the path's own velocity plus the player's, plus a correction that closes
         // the off-path error within a tick, capped at 4 m/s.
-        velocity = (ahead - now) / dt + flight.Glove.PlayerVelocity + Vector3.ClampMagnitude(offPath / dt, MaxCatchUpSpeed);
+        velocity = (ahead - onPath) / dt + flight.Glove.PlayerVelocity + Vector3.ClampMagnitude(offPath / dt, MaxCatchUpSpeed);
         return true;
     }
 
@@ -744,7 +744,7 @@ internal static class Flights
         return point - towards * Mathf.Clamp(Vector3.Dot(target.SurfacePointToward(point) - center, towards), 0, distance);
     }
 
-    private static void StepFloat(Flight flight, Transform hand, float elapsed, Vector3 center, Vector3 arrival)
+    private static void StepFloat(Flight flight, Transform wrist, float elapsed, Vector3 center, Vector3 arrival)
     {
         var target = flight.Target;
         var dt = Time.fixedDeltaTime;
@@ -759,9 +759,9 @@ internal static class Flights
         var lastOffset = flight.FloatOffset;
         flight.FloatOffset += (heldTarget - flight.FloatOffset) * (1 - Mathf.Exp(-dt / FloatFollowSmoothing));
         flight.FloatPoint = origin + flight.FloatOffset;
-        var handMove = flight.Glove.PlayerVelocity;
+        var playerVelocity = flight.Glove.PlayerVelocity;
         // The hold point's own movement, carried along with the player's.
-        var smoothShare = (flight.FloatOffset - lastOffset) / dt;
+        var pointVelocity = (flight.FloatOffset - lastOffset) / dt;
 
         // The object's velocity relative to what the float carries it with.
         var velocity = target.Velocity - flight.FloatCarry;
@@ -821,12 +821,12 @@ internal static class Flights
             }
         }
 
-        var turnRate = TryTurn(flight, hand, elapsed, out var mounted) ? mounted
+        var turnRate = TryTurn(flight, wrist, elapsed, out var followTurn) ? followTurn
             : target.MainBody.angularVelocity * Mathf.Exp(-dt * weight / FloatSpinSettle);
 
         // The carry is written after SetMotion reads it, so the next tick measures velocity
         // against the same frame that was applied.
-        flight.FloatCarry = handMove + smoothShare * weight;
+        flight.FloatCarry = playerVelocity + pointVelocity * weight;
         target.SetMotion(velocity + flight.FloatCarry, turnRate);
 
         // Gravity is cancelled while the float holds, and comes back as it fades.
@@ -864,8 +864,8 @@ internal static class Flights
     private static string PlayerMoved(Flight flight)
     {
         var moved = PlayerShift(flight).magnitude;
-        // BrakeTimeSlack doubles as the 5 cm threshold here.
-        return moved >= BrakeTimeSlack ? $", the player {moved * 100:0} cm" : "";
+        // Under 5 cm is too little to matter.
+        return moved >= 0.05f ? $", the player {moved * 100:0} cm" : "";
     }
 
     /// <summary>Where the planned path says the object should be at a given flight time, with the
@@ -917,10 +917,9 @@ internal static class Flights
             // Fitted to the hand: turned into its grip by the end of the flight.
             wanted = flight.Hold.HeldRotation(wrist);
             current = flight.Hold.HostBody.rotation;
-            var timeLeft = flight.Guided ? flight.PathTime : elapsed;
-            // Unlike its name, timeLeft holds the elapsed path time. The floor of MinTurnTime
-            // keeps the turn rate finite at the end.
-            remaining = Mathf.Max(flight.Duration - timeLeft, MinTurnTime);
+            var pathElapsed = flight.Guided ? flight.PathTime : elapsed;
+            // The floor of MinTurnTime keeps the turn rate finite at the end.
+            remaining = Mathf.Max(flight.Duration - pathElapsed, MinTurnTime);
         }
         else if (flight.Follow > 0 && elapsed >= FollowDelay)
         {
@@ -977,7 +976,7 @@ internal static class Flights
         if (gravity == Vector3.zero || time <= 0) return arc;
 
         // The sphere cast is sized by the object's thinnest extent, within limits.
-        var radius = NearSmoothing;
+        var radius = 0.03f;
         if (target.TryGetBounds(out var bounds))
         {
             var extents = bounds.extents;
@@ -1104,7 +1103,7 @@ internal static class Flights
 
     /// <summary>How far past the hover sphere an object's centre may be before its surface is checked
     /// at all.</summary>
-    private const float MaxReachTickSize = 1.5f;
+    private const float SurfaceCheckMargin = 1.5f;
 
     /// <summary>Whether the object's surface comes within the hand's hover sphere.</summary>
     private static bool InHoverSphere(Hand hand, Target target, Vector3 center)
@@ -1113,12 +1112,12 @@ internal static class Flights
         var palm = hand.palmPositionTransform;
         if (radius <= 0 || palm == null) return false;
 
-        var center2 = palm.position + palm.forward * (radius * HoverSphereOut);
+        var sphereCenter = palm.position + palm.forward * (radius * HoverSphereOut);
         // Far from the sphere the surface cannot be in it, so the surface read stays off the common path.
-        if (Vector3.Distance(center, center2) > radius + MaxReachTickSize) return false;
+        if (Vector3.Distance(center, sphereCenter) > radius + SurfaceCheckMargin) return false;
         // The surface point is compared with the radius, so large objects count even when their
         // centre is outside the sphere.
-        return Vector3.Distance(target.SurfacePointToward(center2), center2) <= radius;
+        return Vector3.Distance(target.SurfacePointToward(sphereCenter), sphereCenter) <= radius;
     }
 
     private static float Smooth(float t)

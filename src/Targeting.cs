@@ -144,31 +144,31 @@ internal sealed class Target
     /// </summary>
     public Vector3 ContactPoint(Vector3 palm)
     {
-        var target = SurfacePointToward(palm);
+        var contact = SurfacePointToward(palm);
         // Only a palm sitting on or inside the surface, within 1 mm, needs the raycast; likewise
         // an entity with no usable colliders keeps the first answer.
-        if ((target - palm).sqrMagnitude > 1e-6f || !TryGetBounds(out var bounds)) return target;
+        if ((contact - palm).sqrMagnitude > 1e-6f || !TryGetBounds(out var bounds)) return contact;
 
-        var velocity = Velocity;
+        var direction = Velocity;
         // Below 0.1 m/s the motion direction is too noisy, so the ray direction comes from the
         // center toward the palm instead.
-        if (velocity.sqrMagnitude < 0.01f) velocity = palm - CenterOfMass;
-        if (velocity.sqrMagnitude < 1e-6f) return target;
-        velocity.Normalize();
+        if (direction.sqrMagnitude < 0.01f) direction = palm - CenterOfMass;
+        if (direction.sqrMagnitude < 1e-6f) return contact;
+        direction.Normalize();
 
         // Cast back from outside the bounds so the first hit is the surface.
         var reach = bounds.size.magnitude + 0.1f;
-        var ray = new Ray(palm + velocity * reach, -velocity);
+        var ray = new Ray(palm + direction * reach, -direction);
         float nearest = float.MaxValue;
         foreach (var collider in Surfaces)
         {
             if (IsSurface(collider) && collider.Raycast(ray, out var hit, reach) && hit.distance < nearest)
             {
                 nearest = hit.distance;
-                target = hit.point;
+                contact = hit.point;
             }
         }
-        return target;
+        return contact;
     }
 
     /// <summary>The bounds of the entity's colliders. False when it has none.</summary>
@@ -417,8 +417,7 @@ internal sealed class Target
 
     bool HasAmmoComponent()
     {
-        var root = RootObject;
-        return AmmoPickup != null || root.GetComponentInChildren<Magazine>(true) != null;
+        return AmmoPickup != null || RootObject.GetComponentInChildren<Magazine>(true) != null;
     }
 
     Vector3 WeightedAverage(System.Func<Rigidbody, Vector3> value, Vector3 fallback)
@@ -608,7 +607,7 @@ internal sealed class Targeting
     {
         float bodyScale = BodyScale.Value;
         float maxRange = Settings.MaxRange.Value * bodyScale;
-        float minRange = 0.5f * bodyScale;
+        float minRange = Settings.MinRange * bodyScale;
 
         float minMass = Settings.MinMass.Value;
         float maxMass = Settings.MaxMass.Value;
@@ -619,17 +618,17 @@ internal sealed class Targeting
         Vector3 eye = useView ? head.position : Vector3.zero;
         Vector3 eyeAim = useView ? head.forward : Vector3.forward;
 
-        float outside = Settings.ConeAngle.Value;
-        float itemBonus = outside * Settings.ItemPriority.Value / 100f;
+        float coneAngle = Settings.ConeAngle.Value;
+        float itemBonus = coneAngle * Settings.ItemPriority.Value / 100f;
 
         // Capsule radius at the far end of the cone: 10 m range with a 30 degree cone gives about
         // 5.8 m. The capsule over-gathers near the glove; the angle test below trims it to the
         // cone.
-        float reach = maxRange * Mathf.Tan(outside * Mathf.Deg2Rad);
+        float capsuleRadius = maxRange * Mathf.Tan(coneAngle * Mathf.Deg2Rad);
         Vector3 capsuleStart = origin + aim * minRange;
         Vector3 capsuleEnd = origin + aim * maxRange;
 
-        int count = UnityEngine.Physics.OverlapCapsuleNonAlloc(capsuleStart, capsuleEnd, reach, _overlaps, GatherMask, QueryTriggerInteraction.Ignore);
+        int count = UnityEngine.Physics.OverlapCapsuleNonAlloc(capsuleStart, capsuleEnd, capsuleRadius, _overlaps, GatherMask, QueryTriggerInteraction.Ignore);
 
         _candidates.Clear();
         _candidateOf.Clear();
@@ -657,7 +656,7 @@ internal sealed class Targeting
             if (distance < minRange || distance > maxRange) continue;
 
             var angle = Vector3.Angle(aim, toPoint);
-            if (angle > outside) continue;
+            if (angle > coneAngle) continue;
 
             // Outside the view cone.
             if (useView && Vector3.Angle(eyeAim, point - eye) > viewAngle) continue;
