@@ -65,7 +65,7 @@ internal static partial class GrabAssist
         var locked = false;
         try
         {
-            var how = "";
+            var whyNotMainGrip = "";
             // Why the main grip wasn't used, for the description.
             if (mainGrip)
             {
@@ -83,17 +83,17 @@ internal static partial class GrabAssist
                             "in the main grip's hold", false, MoveTime, false);
                         return true;
                     }
-                    how = $" (the main grip gave no hold: {problem})";
+                    whyNotMainGrip = $" (the main grip gave no hold: {problem})";
                 }
-                else if (grip != null) how = $" (its main grip {grip.name} is a {GripKinds.TypeName(grip)}, which can be held anywhere)";
+                else if (grip != null) whyNotMainGrip = $" (its main grip {grip.name} is a {GripKinds.TypeName(grip)}, which can be held anywhere)";
             }
 
             // Where the palm is now, and the point of the object nearest it.
             var palm = GloveHand.PalmPosition(hand);
             var holdPoint = target.ContactPoint(palm);
             // The grip nearest that point.
-            var grip2 = target.FindGripNearest(holdPoint);
-            if (grip2 == null) return false;
+            var nearestGrip = target.FindGripNearest(holdPoint);
+            if (nearestGrip == null) return false;
             var host = target.MainBody;
             var objectInWorld = Frame.Of(host.transform);
             // The object is moved so that the touched point lands just outside the palm.
@@ -107,7 +107,7 @@ internal static partial class GrabAssist
 
             LockHover(hand);
             locked = true;
-            description = Queue(target, hand, grip2, host, hostInHand, "where it touches", true, MoveTime, false) + how;
+            description = Queue(target, hand, nearestGrip, host, hostInHand, "where it touches", true, MoveTime, false) + whyNotMainGrip;
             return true;
         }
         catch (Exception e)
@@ -179,7 +179,7 @@ internal static partial class GrabAssist
         public Target Target;
         public Hand Hand;
         public Rigidbody Host;
-        public string Grip;
+        public string GripName;
         public Vector3 PalmInHost;
         public float Time;
     }
@@ -251,9 +251,8 @@ internal static partial class GrabAssist
 
     private static string Queue(Target target, Hand hand, Grip grip, Rigidbody host, Frame hostInHand, string how, bool touching, float moveTime = MoveTime, bool keepHold = false)
     {
-        var hostRigidbody = Frame.Of(host.transform);
-        var handFrame = Frame.Of(hand.transform);
-        var goalInWorld = handFrame.Then(hostInHand);
+        var hostInWorld = Frame.Of(host.transform);
+        var goalInWorld = Frame.Of(hand.transform).Then(hostInHand);
 
         Pending.Add(new Grab
         {
@@ -262,7 +261,7 @@ internal static partial class GrabAssist
             Grip = grip,
             Host = host,
             HostInHand = hostInHand,
-            CenterInHost = hostRigidbody.Inverse().TransformPoint(target.CenterOfMass),
+            CenterInHost = hostInWorld.Inverse().TransformPoint(target.CenterOfMass),
             EndTime = Time.time + moveTime,
             Touching = touching,
             KeepHold = keepHold
@@ -270,7 +269,7 @@ internal static partial class GrabAssist
 
         // The distance is in centimetres, from the object's position now to its goal in the hand;
         // 0.34 m shows as "34 cm".
-        return $"{how}, by {grip.name} ({GripKinds.TypeName(grip)}), moving it {Vector3.Distance(goalInWorld.Position, hostRigidbody.Position) * 100:0} cm";
+        return $"{how}, by {grip.name} ({GripKinds.TypeName(grip)}), moving it {Vector3.Distance(goalInWorld.Position, hostInWorld.Position) * 100:0} cm";
     }
 
     // Moves one pending grab on. Returns true when it is over: it finished, or it was given up on.
@@ -290,11 +289,10 @@ internal static partial class GrabAssist
         {
             // Something else may have been picked up meanwhile; the catch is only felt when it is
             // this object.
-            var kept = HeldObjects.KeyOf(grab.Hand) == target.Key;
-            var gameGrip = grab.Hand.AttachedReceiver;
+            var holdsTarget = HeldObjects.KeyOf(grab.Hand) == target.Key;
             Finishing.Add(new GameGrab { Hand = grab.Hand, Target = target, Start = Time.time,
-                Logged = gameGrip != null });
-            if (kept) Feedback.Catch(grab.Hand, target);
+                Logged = grab.Hand.AttachedReceiver != null });
+            if (holdsTarget) Feedback.Catch(grab.Hand, target);
             return true;
         }
 
@@ -337,10 +335,10 @@ internal static partial class GrabAssist
         }
 
         // The velocity that takes the object to the goal over the time left.
-        var centerNow = goal.TransformPoint(grab.CenterInHost);
+        var goalCenter = goal.TransformPoint(grab.CenterInHost);
         // The velocity that covers the rest of the distance in the remaining time; 0.2 m left with
         // 0.05 s to go gives 4 m/s.
-        var velocity = (centerNow - target.CenterOfMass) / remaining;
+        var velocity = (goalCenter - target.CenterOfMass) / remaining;
         var offset = goal.Rotation * Quaternion.Inverse(grab.Host.rotation);
         // Degrees turned into radians a second, then clamped to MaxTurnSpeed, so a large turn left
         // for a short time doesn't spin the object wildly.
@@ -352,26 +350,26 @@ internal static partial class GrabAssist
     }
 
     // Compares the grip's own hold with where the hand is. When it is close enough and the hold
-    // need not be kept (alwaysKeep), it is left as it is; otherwise the grip's target is set so
+    // need not be kept (keepHold), it is left as it is; otherwise the grip's target is set so
     // that it holds the object where the hand is now.
-    private static string SettleHold(Hand hand, Grip grip, bool alwaysKeep)
+    private static string SettleHold(Hand hand, Grip grip, bool keepHold)
     {
         var handInWorld = Frame.Of(hand.transform);
-        var targetInBase = Frame.Of(grip.GetTargetInWorld(hand));
+        var targetInWorld = Frame.Of(grip.GetTargetInWorld(hand));
         var forceInner = Frame.Of(grip.GetForcePullHandTransform(hand)).Inverse();
-        if (!targetInBase.IsValid || !forceInner.IsValid) return "the grip gave no hold to check";
+        if (!targetInWorld.IsValid || !forceInner.IsValid) return "the grip gave no hold to check";
         // Where the grip's current target would put the hand.
-        var heldAt = targetInBase.Then(forceInner);
+        var heldAt = targetInWorld.Then(forceInner);
         var gap = Vector3.Distance(heldAt.Position, handInWorld.Position);
         var angle = Quaternion.Angle(heldAt.Rotation, handInWorld.Rotation);
         // Both gap and angle must be within their limits to leave the grip's own hold.
-        if (!alwaysKeep && gap <= MaxHoldOffset && angle <= MaxHoldAngle)
+        if (!keepHold && gap <= MaxHoldOffset && angle <= MaxHoldAngle)
             return $"its own hold, {gap * 100:0} cm and {angle:0} deg from the hand";
 
         // The grip's target is put where the hand is now.
-        var goalInBase = handInWorld.Then(forceInner.Inverse());
-        grip.SetTargetInWorld(hand, goalInBase.Position, goalInBase.Rotation);
-        if (!alwaysKeep)
+        var goalInWorld = handInWorld.Then(forceInner.Inverse());
+        grip.SetTargetInWorld(hand, goalInWorld.Position, goalInWorld.Rotation);
+        if (!keepHold)
             return $"its own hold was {gap * 100:0} cm and {angle:0} deg from the hand, so it holds where the hand is";
         return $"held as it was put away (its own hold was {gap * 100:0} cm and {angle:0} deg from that)";
     }
@@ -445,7 +443,7 @@ internal static partial class GrabAssist
             if (!check.Target.IsAlive || check.Hand == null || check.Host == null
                 || HeldObjects.KeyOf(check.Hand) != check.Target.Key) continue;
             var palmInHost = Frame.Of(check.Host.transform).Inverse().TransformPoint(GloveHand.PalmPosition(check.Hand));
-            Mod.Trace($"{check.Target.Name}, caught by {check.Grip}: the palm came to " +
+            Mod.Trace($"{check.Target.Name}, caught by {check.GripName}: the palm came to " +
                 $"{Vector3.Distance(palmInHost, check.PalmInHost) * 100:0} cm from where it touched");
         }
     }
@@ -458,7 +456,7 @@ internal static partial class GrabAssist
             Target = grab.Target,
             Hand = grab.Hand,
             Host = grab.Host,
-            Grip = gripName,
+            GripName = gripName,
             PalmInHost = Frame.Of(grab.Host.transform).Inverse().TransformPoint(GloveHand.PalmPosition(grab.Hand)),
             Time = Time.time + CheckDelay
         });
