@@ -123,8 +123,8 @@ namespace GravityGloves
 
         // Entities taken out of a pocket, with whether they were kept from being
         // culled before, and when to put that back.
-        private static readonly System.Collections.Generic.List<(Il2CppSLZ.Marrow.Interaction.MarrowEntity, bool, float)> CullRestores =
-            new System.Collections.Generic.List<(Il2CppSLZ.Marrow.Interaction.MarrowEntity, bool, float)>();
+        private static readonly System.Collections.Generic.List<(MarrowEntity, bool, float)> CullRestores =
+            new System.Collections.Generic.List<(MarrowEntity, bool, float)>();
 
         public static string HistoryOf(MarrowEntity entity)
         {
@@ -267,7 +267,7 @@ namespace GravityGloves
             carried.GiveUpAt = now + RespawnTimeout;
             // The pool's current poolees are noted first, so NewInPool can tell the new spawn from
             // copies that were already out.
-            carried.Before = PooleesOf(carried.Barcode);
+            carried.PooleesBefore = PooleesOf(carried.Barcode);
             // It spawns 3 m above the head, out of the way, and is hidden again a moment later.
             Vector3 position = Player.Head.position + Vector3.up * RespawnHeight;
             try
@@ -369,7 +369,7 @@ namespace GravityGloves
                 if (poolee == null) continue;
                 // The first poolee not present before the spawn is taken as the new one. With a
                 // null snapshot, any live poolee counts.
-                if (carried.Before == null || !carried.Before.Contains(poolee.Pointer)) return poolee.gameObject;
+                if (carried.PooleesBefore == null || !carried.PooleesBefore.Contains(poolee.Pointer)) return poolee.gameObject;
             }
             return null;
         }
@@ -520,12 +520,11 @@ namespace GravityGloves
                 else if (pocket.Item != null)
                 {
                     Stored item = pocket.Item;
-                    string name = item.Target.Name;
                     if (Settings.PocketKeep.Value && item.Barcode != null)
                     {
                         pocket.Carried = new Carried
                         {
-                            Name = name,
+                            Name = item.Target.Name,
                             Barcode = item.Barcode,
                             GripPath = item.GripPath,
                             HostPath = item.HostPath,
@@ -731,7 +730,6 @@ namespace GravityGloves
             state.LoggedUnstorable = true;
             string message = target.Name + " won't go in a wrist pocket: " + state.Unstorable;
 
-            // Repeats within half a minute are dropped.
             float now = Time.unscaledTime;
             // The same refusal within 30 s is not noted again.
             if (message == _lastRefusal && now - _lastRefusalTime < RefusalRepeat)
@@ -765,7 +763,7 @@ namespace GravityGloves
 
             // Facing runs from 1 straight out along Outward, through 0 at the side, to -1 straight
             // through the ring.
-            float facing = Vector3.Dot(toPoint / distance, pocket.Outward);   // 1 out along the back of the hand, -1 through it
+            float facing = Vector3.Dot(toPoint / distance, pocket.Outward);
             float side = Settings.PocketSideReach.Value / 100f;
             // With a side reach of 40%, the scale is 1 straight out, 0.7 at facing 0.5, 0.4 at the
             // side, 0.2 at facing -0.5 and 0 straight through, so the reach shrinks smoothly and
@@ -782,8 +780,6 @@ namespace GravityGloves
             HandReciever receiver = hand.HoveringReceiver;
             if (receiver == null) return false;
 
-            // The player's own body grips are not things the pocket should step
-            // aside for.
             Grip grip = receiver.TryCast<Grip>();
             // The player's own body grips (sphere grips under the physics rig) do not count as
             // hovering over something else, so the pocket can still be reached near the body.
@@ -2222,7 +2218,7 @@ namespace GravityGloves
             public float GiveUpAt;
             public GameObject Spawned;
             public float PutBackAt;
-            public System.Collections.Generic.HashSet<nint> Before;
+            public System.Collections.Generic.HashSet<nint> PooleesBefore;
         }
 
         private sealed class Outing
